@@ -167,7 +167,6 @@ internal sealed class AboutLicenseDialog : Form
         {
             Font = new Font("Consolas", 10.5F),
             CharacterCasing = CharacterCasing.Upper,
-            PlaceholderText = "CD-XXXXX-XXXXX-XXXXX-XXXXX",
             MaxLength = 40,
             Anchor = AnchorStyles.Left | AnchorStyles.Right,
             Margin = new Padding(0, 0, 8, 0),
@@ -396,9 +395,9 @@ internal sealed class AboutLicenseDialog : Form
         var licensed = LicenseManager.IsLicensed;
         _keyLabel.Visible = !licensed;
         _keyRow.Visible = !licensed;
-        _keyBox.PlaceholderText = !licensed && !string.IsNullOrEmpty(storedKey)
+        MainForm.SetCueText(_keyBox, !licensed && !string.IsNullOrEmpty(storedKey)
             ? "The stored key is used — or enter a different key"
-            : "CD-XXXXX-XXXXX-XXXXX-XXXXX";
+            : "CD-XXXXX-XXXXX-XXXXX-XXXXX");
         _deactivateButton.Visible = !string.IsNullOrEmpty(storedKey);
         _buyButton.Visible = !LicenseManager.IsLicensed;
         _hint.Visible = !LicenseManager.IsLicensed;

@@ -617,7 +617,7 @@ internal static class LicenseManager
     public static string MachineFingerprint()
     {
         var raw = $"{MachineGuid()}|{AppId}";
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw))).ToLowerInvariant();
+        return BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(raw))).Replace("-", "").ToLowerInvariant();
     }
 
     /// The fingerprint used before 0.9 (machine guid + computer name), recognised so a
@@ -625,7 +625,7 @@ internal static class LicenseManager
     public static string LegacyMachineFingerprint()
     {
         var raw = $"{MachineGuid()}|{Environment.MachineName}|{AppId}";
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw))).ToLowerInvariant();
+        return BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(raw))).Replace("-", "").ToLowerInvariant();
     }
 
     private static string MachineGuid()

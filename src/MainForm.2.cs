@@ -38,7 +38,7 @@ public partial class MainForm : Form
         RunBounded(() => svcInstalled = ServiceStore.IsServiceInstalled(), 1500, "service-state");
         _serviceSettingsItem = new ToolStripMenuItem("Service &Settings...", null, OnMenuServiceSettings) { Visible = svcInstalled };
         fileMenu.DropDownItems.Add(_serviceSettingsItem);
-        _installServiceItem = new ToolStripMenuItem(PortableSetupInfo().isPortable
+        _installServiceItem = new ToolStripMenuItem(PortableSetupInfo().Portable
             ? "&Install Claim Disk (with Background Indexing)..."
             : "Enable &Background Indexing (Install Service)...", null, OnMenuInstallService) { Visible = !svcInstalled };
         fileMenu.DropDownItems.Add(_installServiceItem);
@@ -65,7 +65,7 @@ public partial class MainForm : Form
         { ToolTipText = "Every third-party component in Claim Disk and its license, in Notepad" });
         // Uninstall only when an installed copy exists; a portable run does not offer another copy's uninstaller.
         string uninstaller = InstalledUninstallerPath(out bool thisCopy);
-        if (uninstaller != null && !thisCopy && PortableSetupInfo().isPortable) uninstaller = null;
+        if (uninstaller != null && !thisCopy && PortableSetupInfo().Portable) uninstaller = null;
         if (uninstaller != null)
             helpMenu.DropDownItems.Add(new ToolStripMenuItem(
                 thisCopy ? "&Uninstall Claim Disk…" : "&Uninstall Claim Disk (installed copy)…", null, (s, ev) => OnMenuUninstall(uninstaller, thisCopy)));

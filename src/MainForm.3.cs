@@ -190,7 +190,7 @@ namespace DiskClaimerExplorer
         /// startup puts focus in the filter box. Reading Handle creates the control's handle if it
         /// does not exist yet.
         /// </summary>
-        private static void SetCueText(TextBox textBox, string cueText)
+        internal static void SetCueText(TextBox textBox, string cueText)
         {
             SendMessage(textBox.Handle, EM_SETCUEBANNER, 1, cueText);
         }
@@ -249,7 +249,7 @@ namespace DiskClaimerExplorer
             // Rounds to one decimal and then clamps, so 1.26 becomes 1.3, 2.4 becomes 2.0 and 0.5
             // becomes 0.7.
             zoom = (float)Math.Round(zoom, 1);
-            zoom = Math.Clamp(zoom, 0.7f, 2.0f);
+            zoom = Math.Min(Math.Max(zoom, 0.7f), 2.0f);
             // An unchanged zoom returns early. Repeated wheel steps at a limit then leave the
             // fonts and column widths alone.
             if (Math.Abs(zoom - _zoom) < 0.01f) return;
@@ -327,7 +327,7 @@ namespace DiskClaimerExplorer
 
             // For a drive scan, "C:\Users\Bob" splits into "C:", "Users" and "Bob". Component n is
             // looked for among rows at depth n.
-            string[] components = target.Split('\\', StringSplitOptions.RemoveEmptyEntries);
+            string[] components = target.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
             if (components.Length == 0)
                 return -1;
 
@@ -683,7 +683,7 @@ namespace DiskClaimerExplorer
 
         /// <summary>"Rescanning" on a rescan, "Loading" before any location has
         /// been shown, else "Switching to" a drive or "Opening" a folder.</summary>
-        private string SwitchTitle(string location, bool rescan)
+        private string SwitchTitle(string location, bool rescan = false)
         {
             // For "D:\", the first load reads "Loading D:\ drive" and later switches read
             // "Switching to D:\". A folder gives "Loading" or "Opening" instead.
@@ -720,7 +720,7 @@ namespace DiskClaimerExplorer
             _switchOverlay.Refresh();
         }
 
-        private void UpdateSwitchOverlay(string detail, int permille)
+        private void UpdateSwitchOverlay(string detail, int permille = 0)
         {
             // Updates are dropped while the overlay is hidden.
             if (_switchOverlay == null || !_switchOverlay.Visible)
@@ -741,7 +741,7 @@ namespace DiskClaimerExplorer
             {
                 if (_overlayBar.Style != ProgressBarStyle.Continuous)
                     _overlayBar.Style = ProgressBarStyle.Continuous;
-                _overlayBar.Value = Math.Clamp(permille, 0, 1000);
+                _overlayBar.Value = Math.Min(Math.Max(permille, 0), 1000);
             }
         }
 

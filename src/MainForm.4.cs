@@ -70,7 +70,6 @@ public partial class MainForm : Form
         FitLocationComboWidth();
     }
 
-    private enum DriveClass { NtfsLocal, OtherLocal, Network, Unavailable }
 
     /// <summary>
     /// The points where local analysis is expected to be slow, throttled, or impossible (a
@@ -85,12 +84,12 @@ public partial class MainForm : Form
             switch (info.DriveType)
             {
                 case DriveType.Network: return DriveClass.Network;
-                case DriveType.CDRom: return info.IsReady ? DriveClass.OtherLocal : DriveClass.Unavailable;
+                case DriveType.CDRom: return info.IsReady ? DriveClass.LocalOther : DriveClass.Unavailable;
                 case DriveType.NoRootDirectory: break;
                 default:
                     if (!info.IsReady) return DriveClass.Unavailable;
                     return string.Equals(info.DriveFormat, "NTFS", StringComparison.OrdinalIgnoreCase)
-                        ? DriveClass.NtfsLocal : DriveClass.OtherLocal;
+                        ? DriveClass.LocalNtfs : DriveClass.LocalOther;
             }
         }
         catch { }
@@ -111,7 +110,7 @@ public partial class MainForm : Form
         _userResizedColumns = false;   // Reset View reflows columns to the fit layout
         ClearScope();     // back to the whole index
 
-        if (_scanHandle == nint.Zero)
+        if (_scanHandle == IntPtr.Zero)
         {
             AdjustColumnWidths();
             _statusLabel.Text = "View reset.";
@@ -192,7 +191,7 @@ public partial class MainForm : Form
     /// <summary>Opens the bundled THIRD-PARTY-NOTICES.txt in Notepad.</summary>
     private void OnMenuOpenSourceLicenses(object? sender, EventArgs e)
     {
-        var exeDir = Path.GetDirectoryName(Environment.ProcessPath ?? "") ?? "";
+        var exeDir = Path.GetDirectoryName(Application.ExecutablePath ?? "") ?? "";
         var noticesPath = Path.Combine(exeDir, "THIRD-PARTY-NOTICES.txt");
         if (!File.Exists(noticesPath))
         {
@@ -220,7 +219,7 @@ public partial class MainForm : Form
     /// this keeps this window running.</summary>
     private void OnMenuNewWindow(object? sender, EventArgs e)
     {
-        var exe = Environment.ProcessPath ?? "";
+        var exe = Application.ExecutablePath ?? "";
         if (exe.Length == 0) return;
         try
         {
@@ -239,7 +238,7 @@ public partial class MainForm : Form
     private static string? InstalledUninstallerPath(out bool thisCopy)
     {
         thisCopy = false;
-        var exeDir = Path.GetDirectoryName(Environment.ProcessPath ?? "") ?? "";
+        var exeDir = Path.GetDirectoryName(Application.ExecutablePath ?? "") ?? "";
         try
         {
             var beside = Path.Combine(exeDir, "uninstall.exe");
@@ -327,7 +326,7 @@ public partial class MainForm : Form
         }
         try
         {
-            var exe = Environment.ProcessPath;
+            var exe = Application.ExecutablePath;
             if (string.IsNullOrEmpty(exe))
                 return;
             Process.Start(new ProcessStartInfo
@@ -436,7 +435,7 @@ public partial class MainForm : Form
         }
         var dir = typed.TrimEnd('\\');
 
-        ShowSwitchOverlay(SwitchTitle(dir, directory: false), "Looking for it in the loaded index…");
+        ShowSwitchOverlay(SwitchTitle(dir, rescan: false), "Looking for it in the loaded index…");
         if (TryEnterScope(dir)) return;                       // an already-loaded drive root or scan
         if (dir.Length >= 2 && char.IsLetter(dir[0]) && dir[1] == ':'
             && TryLoadServiceSnapshot(char.ToUpperInvariant(dir[0]) + ":\\")
@@ -456,7 +455,7 @@ public partial class MainForm : Form
     {
         try
         {
-            var exeDir = Path.GetDirectoryName(Environment.ProcessPath ?? "") ?? "";
+            var exeDir = Path.GetDirectoryName(Application.ExecutablePath ?? "") ?? "";
             if (exeDir.Length == 0) return (false, null, "");
             var marker = Path.Combine(exeDir, "portable.source");
             var bundled = Path.Combine(exeDir, "ClaimDiskSetup.exe");
@@ -500,7 +499,7 @@ public partial class MainForm : Form
             try
             {
                 // the portable folder the running copy lives in, for the setup to clean up
-                var portableDir = Path.GetDirectoryName(Environment.ProcessPath ?? "") ?? "";
+                var portableDir = Path.GetDirectoryName(Application.ExecutablePath ?? "") ?? "";
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = portable.Setup,
@@ -623,7 +622,7 @@ public partial class MainForm : Form
             UpdateSwitchOverlay("Loading from the background index…", 0);
 
             var handle = NativeMethods.scanner_load_snapshot(snap, (uint)snap.Length);
-            if (handle == nint.Zero) return false;
+            if (handle == IntPtr.Zero) return false;
 
             AdoptCompletedScan(handle, ServiceStore.TranslateMappedPath(location, toDevice: false),
                 kind != 0, savedMsRaw);
@@ -640,10 +639,10 @@ public partial class MainForm : Form
     /// </summary>
     private void AdoptCompletedScan(nint handle, string location, bool isDirScan, long savedUnixMs)
     {
-        CancelServiceWait(quiet: false);     // a viewer result must not arrive mid-install
+        CancelServiceWait(false);     // a viewer result must not arrive mid-install
         _scanModeNote = "";                  // a fresh load: the previous scan's note is stale
         ClearScope();                        // a fresh load always starts back up at the tree root
-        if (_scanHandle != nint.Zero)
+        if (_scanHandle != IntPtr.Zero)
         {
             if (!_scanComplete)
             {
@@ -709,7 +708,7 @@ public partial class MainForm : Form
         _suppressLocationChange = false;
         FitLocationComboWidth();
 
-        SetBreadcrumb(root.EndsWith("\\") ? root : root + "\\", scroll: false);
+        SetBreadcrumb(root.EndsWith("\\") ? root : root + "\\");
         UpdateDiskInfo();
         SyncDllFilter();
 
@@ -726,7 +725,7 @@ public partial class MainForm : Form
         var restoredPaths = false;
         if (!isDirScan)
         {
-            _autoPathsTimer = new Timer { Interval = 10000 };
+            _autoPathsTimer = new System.Windows.Forms.Timer { Interval = 10000 };
             _autoPathsTimer.Tick += (_, _) =>
             {
                 _autoPathsTimer.Stop();
@@ -739,7 +738,7 @@ public partial class MainForm : Form
             // Live updates from the USN journal need an elevated session.
             if (IsElevated())
             {
-                DoRefresh(journalOnly: true);
+                DoRefresh(true);
                 _refreshTimer.Start();
                 restoredPaths = true;
             }

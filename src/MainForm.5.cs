@@ -125,7 +125,6 @@ namespace DiskClaimerExplorer
             using var dlg = new FolderBrowserDialog
             {
                 Description = "Browse to a folder, drive or network share — or type / paste a path such as \\\\server\\share",
-                UseDescriptionForTitle = true,
                 ShowNewFolderButton = false,
             };
 
@@ -201,7 +200,7 @@ namespace DiskClaimerExplorer
                 StartDirectoryScan(path);   // folder walk — scanner_start only reads NTFS volumes
                 return;
             }
-            if (driveClass != DriveClass.Local)
+            if (driveClass != DriveClass.LocalNtfs)
             {
                 StartDirectoryScan(path, driveClass == DriveClass.LocalOther
                     ? " — not an NTFS volume, so this is a folder walk (no MFT to read)" : "");
@@ -373,7 +372,7 @@ namespace DiskClaimerExplorer
 
             // Recent activity anywhere postpones the poll — the drive will be polled again
             // once the user has been still for a couple of seconds.
-            if (Environment.TickCount64 - _lastInteractionTicks < 2000) return;
+            if ((DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond) - _lastInteractionTicks < 2000) return;
             // Tearing the sorted snapshot from under an open menu or the inline editor
             // leaves the editor pointed at a file that is gone.
             if (_contextMenu.Visible || _renameBox is not null) return;
@@ -384,7 +383,7 @@ namespace DiskClaimerExplorer
 
             // Slow the cadence on a big index: eight times the cost of one refresh,
             // kept between 15 seconds and 2 minutes.
-            _refreshTimer.Interval = Math.Clamp((int)sw.ElapsedMilliseconds * 8, 15000, 120000);
+            _refreshTimer.Interval = Math.Min(Math.Max((int)sw.ElapsedMilliseconds * 8, 15000), 120000);
         }
 
         private void DoRefresh(bool silent)
@@ -545,10 +544,10 @@ namespace DiskClaimerExplorer
                         widest = Math.Max(widest,
                             TextRenderer.MeasureText(g, item?.ToString() ?? "", _driveCombo.ComboBox.Font).Width);
                 int chrome = SystemInformation.VerticalScrollBarWidth + 12;   // dropdown scrollbar + arrow, padding
-                int width = Math.Clamp(widest + chrome, 150, 430);
+                int width = Math.Min(Math.Max(widest + chrome, 150), 430);
                 if (_driveCombo.Width != width) _driveCombo.Width = width;
                 // And a wider dropdown when the path itself won't fit the closed combo.
-                _driveCombo.ComboBox.DropDownWidth = Math.Clamp(widest + chrome + SystemInformation.VerticalScrollBarWidth, 350, 800);
+                _driveCombo.ComboBox.DropDownWidth = Math.Min(Math.Max(widest + chrome + SystemInformation.VerticalScrollBarWidth, 350), 800);
             }
             catch { }   // cosmetic only; never let a measuring hiccup affect the scan
         }
@@ -584,7 +583,7 @@ namespace DiskClaimerExplorer
         {
             if (IsElevated()) return false;   // elevated: the in-app scan is the fast path already
             string root = location.Length == 2 ? location + "\\" : location;
-            if (!IsDriveItem(root) || ClassifyDrive(root[0]) != DriveClass.Local) return false;
+            if (!IsDriveItem(root) || ClassifyDrive(root[0]) != DriveClass.LocalNtfs) return false;
             if (!ServiceStore.IsServiceInstalled() || !ServiceStore.IsServiceRunning()) return false;
 
             bool alreadyTracked = ServiceStore.IsLocationTracked(root);

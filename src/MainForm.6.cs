@@ -349,10 +349,10 @@ public partial class MainForm : Form
     {
         if (Control.MouseButtons.HasFlag(MouseButtons.Left))
             _userResizedColumns = true;
-        _lastInteractionTicks = Environment.TickCount64;
+        _lastInteractionTicks = (DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
 
         int minWidth = 60;
-        if (e.ColumnIndex == (int)ColumnId.Name && _scanHandle != IntPtr.Zero)
+        if (e.ColumnIndex == ColName && _scanHandle != IntPtr.Zero)
         {
             int maxNameWidth = 200;
             int topIdx = 0;
@@ -394,7 +394,7 @@ public partial class MainForm : Form
         if (_scanHandle == IntPtr.Zero) return;
         if (!_scanComplete && !_isDirectoryScan) return;
 
-        int col = e.Column == (int)ColumnId.Usage ? (int)ColumnId.Size : e.Column;
+        int col = e.Column == ColUsage ? ColSize : e.Column;
 
         _userPickedSort = true;
 
@@ -407,7 +407,7 @@ public partial class MainForm : Form
             _sortColumn = col;
             _sortAscending = col switch
             {
-                (int)ColumnId.Name or (int)ColumnId.Path or (int)ColumnId.Type => true,
+                ColName or ColPath or ColType => true,
                 _ => false
             };
         }

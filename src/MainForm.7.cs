@@ -25,7 +25,7 @@ public partial class MainForm : Form
     /// </summary>
     static Color SizeToColor(float percentage)
     {
-        float p = Math.Clamp(percentage / 100f, 0f, 1f);
+        float p = Math.Min(Math.Max(percentage / 100f, 0f), 1f);
         if (p < 0.33f)
         {
             float t = p / 0.33f;
@@ -62,7 +62,7 @@ public partial class MainForm : Form
             }
         }
 
-        if (idx >= 0 && idx != _tooltipRowIndex && _scanHandle != nint.Zero)
+        if (idx >= 0 && idx != _tooltipRowIndex && _scanHandle != IntPtr.Zero)
         {
             _tooltipRowIndex = idx;
             if (NativeMethods.scanner_get_row(_scanHandle, ToScannerIndex(idx), out var row) == 0)
@@ -109,7 +109,7 @@ public partial class MainForm : Form
             return;
         }
 
-        if (_scanHandle == nint.Zero || _listView.SelectedIndices.Count == 0)
+        if (_scanHandle == IntPtr.Zero || _listView.SelectedIndices.Count == 0)
         {
             return;
         }
@@ -178,7 +178,7 @@ public partial class MainForm : Form
         }
 
         // A single selected row also drives the breadcrumb, so arrow-key navigation updates it too.
-        if (count == 1 && !IsSearchView && _scanHandle != nint.Zero)
+        if (count == 1 && !IsSearchView && _scanHandle != IntPtr.Zero)
         {
             int selIdx = _listView.SelectedIndices[0];
             if (NativeMethods.scanner_get_row(_scanHandle, ToScannerIndex(selIdx), out var row) == 0)
@@ -199,7 +199,7 @@ public partial class MainForm : Form
 
         ulong totalSize = 0;
         int fileCount = 0, dirCount = 0;
-        if (_scanHandle != nint.Zero)
+        if (_scanHandle != IntPtr.Zero)
         {
             foreach (int idx in _listView.SelectedIndices)
             {
@@ -291,7 +291,7 @@ public partial class MainForm : Form
     /// or the folder in Explorer.</summary>
     void LaunchSelectedItem()
     {
-        if (_scanHandle == nint.Zero)
+        if (_scanHandle == IntPtr.Zero)
         {
             return;
         }
@@ -305,7 +305,7 @@ public partial class MainForm : Form
 
     void LaunchRowItem(int displayIndex)
     {
-        if (_scanHandle == nint.Zero || displayIndex < 0)
+        if (_scanHandle == IntPtr.Zero || displayIndex < 0)
         {
             return;
         }
@@ -366,7 +366,7 @@ public partial class MainForm : Form
 
     void OnListViewClick(object? sender, MouseEventArgs e)
     {
-        if (_scanHandle == nint.Zero || _listView.VirtualListSize == 0)
+        if (_scanHandle == IntPtr.Zero || _listView.VirtualListSize == 0)
         {
             return;
         }
@@ -433,7 +433,7 @@ public partial class MainForm : Form
 
     void OnListViewDoubleClick(object? sender, MouseEventArgs e)
     {
-        if (_scanHandle == nint.Zero || _listView.VirtualListSize == 0)
+        if (_scanHandle == IntPtr.Zero || _listView.VirtualListSize == 0)
         {
             return;
         }
@@ -464,7 +464,7 @@ public partial class MainForm : Form
             _filterTimer.Stop();
             _filterTimer.Dispose();
             _filterTimer = null;
-            if (_scanHandle == nint.Zero)
+            if (_scanHandle == IntPtr.Zero)
             {
                 return;
             }
@@ -576,7 +576,7 @@ public partial class MainForm : Form
                         content = w;
                     }
                 }
-                wantedWidth = Math.Clamp(content, 260, 620);
+                wantedWidth = Math.Min(Math.Max(content, 260), 620);
             }
 
             if (_typeFilterCombo.ComboBox.DropDownWidth != wantedWidth)
@@ -668,7 +668,7 @@ public partial class MainForm : Form
         string prevType = _activeTypeFilter;
         _activeTypeFilter = newType;
 
-        if (_scanHandle == nint.Zero)
+        if (_scanHandle == IntPtr.Zero)
         {
             return;
         }

@@ -108,7 +108,7 @@ public partial class MainForm : Form
     // Navigation history (browser-style back/forward) + current scan scope.
     private readonly System.Collections.Generic.List<string> _backHistory = new();
     private readonly System.Collections.Generic.List<string> _forwardHistory = new();
-    private System.Collections.Generic.List<(string Label, string Path, int Left, int Width, bool IsHoverArrow)> _breadcrumbSegments = new();
+    private System.Collections.Generic.List<(string Label, string FullPath, int Left, int Width, bool IsDirectory)> _breadcrumbSegments = new();
     private int _breadcrumbHoverIndex = -1;  // which segment is hovered (-1 = none)
     private bool _hasShownLocation;
     private string? _currentLocation;
@@ -120,6 +120,7 @@ public partial class MainForm : Form
     private ToolStripButton _backButton = null!;
     private ToolStripButton _forwardButton = null!;
     private ToolStripButton _upButton = null!;
+    private ToolStripButton _browseButton = null!;
     private DateTime _lastPartialFilterRebuild = DateTime.MinValue;
     private const int ProgressLabelWidth = 240;
     private int _busyDepth = 0;

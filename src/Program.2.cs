@@ -530,12 +530,12 @@ public partial class MainForm : Form
                     // The directory scan root is given a trailing backslash, so C:\Data becomes
                     // C:\Data\.
                     var scanRoot = _directoryScanPath.EndsWith("\\") ? _directoryScanPath : _directoryScanPath + "\\";
-                    SetBreadcrumb(scanRoot, updateUI: false);
+                    SetBreadcrumb(scanRoot);
                 }
                 else
                 {
                     // Reset breadcrumb to show all items (not just drive root)
-                    SetBreadcrumb(_driveCombo.Text.FirstOrDefault('C') + ":\\", updateUI: false);
+                    SetBreadcrumb(_driveCombo.Text.DefaultIfEmpty('C').First() + ":\\");
                 }
                 // Order matters: the breadcrumb is reset, the map is rebuilt, and only then are
                 // visible rows counted for the new VirtualListSize.
@@ -593,12 +593,12 @@ public partial class MainForm : Form
                     if (_isDirectoryScan && !string.IsNullOrEmpty(_directoryScanPath))
                     {
                         var scanRoot = _directoryScanPath.EndsWith("\\") ? _directoryScanPath : _directoryScanPath + "\\";
-                        SetBreadcrumb(scanRoot, updateUI: false);
+                        SetBreadcrumb(scanRoot);
                     }
                     else
                     {
                         // Reset breadcrumb to show all items (not just drive root)
-                        SetBreadcrumb(_driveCombo.Text.FirstOrDefault('C') + ":\\", updateUI: false);
+                        SetBreadcrumb(_driveCombo.Text.DefaultIfEmpty('C').First() + ":\\");
                     }
                     RebuildFilteredMap();
                     var newCount = GetVisibleRowCount();

@@ -25,7 +25,7 @@ internal static class Program {
 
     [STAThread]
     static int Main(string[] args) {
-        StartupLog($"start · exe={Environment.ProcessPath} · args=[{string.Join(" ", args)}] · cwd={Environment.CurrentDirectory}");
+        StartupLog($"start · exe={Application.ExecutablePath} · args=[{string.Join(" ", args)}] · cwd={Environment.CurrentDirectory}");
         ElevatedRelaunch = Array.Exists(args, a => string.Equals(a, "--elevated-relaunch", StringComparison.OrdinalIgnoreCase));
         if (args.Length > 0) {
             // Switches are matched case-insensitively.
@@ -61,7 +61,6 @@ internal static class Program {
                     try {
                         Application.EnableVisualStyles();
                         Application.SetCompatibleTextRenderingDefault(false);
-                        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
                         using (var form = new MainForm()) { _ = form.Handle; }
                         Console.WriteLine("PASS: MainForm constructed");
                         MessageBox.Show("PASS: " + AppInfo.NameWithVersion + " constructed its window.", "Claim Disk", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -78,7 +77,6 @@ internal static class Program {
         StartupLog("window mode");
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         InstallCrashGuard();
         SignalRunning();
 
@@ -111,7 +109,7 @@ internal static class Program {
             var path = Path.Combine(dir, "startup.log");
             var info = new FileInfo(path);
             if (info.Exists && info.Length > 64 * 1024) File.Delete(path); // the most recent launches are what matter
-            File.AppendAllText(path, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] pid {Environment.ProcessId,-6} {step}{Environment.NewLine}");
+            File.AppendAllText(path, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] pid {System.Diagnostics.Process.GetCurrentProcess().Id,-6} {step}{Environment.NewLine}");
         } catch {
             // The breadcrumb itself must never be what breaks startup.
         }

@@ -142,7 +142,7 @@ namespace DiskClaimerExplorer
                     EnsurePathsLoaded();
 
                     UpdateSwitchOverlay("Locating the folder…");
-                    int row = FindRowByPath(trimmed, allowParentMatch: true);
+                    int row = FindRowByPath(trimmed, true);
                     if (row < 0 || NativeMethods.scanner_get_row(_scanHandle, (uint)row, out var fr) != 0)
                     {
                         ApplyEffectiveFilterCore();
@@ -318,7 +318,7 @@ namespace DiskClaimerExplorer
             EnsurePathsLoaded();
 
             var target = StripNtPrefix(targetPath).TrimEnd('\\');
-            var parts = target.Split('\\', StringSplitOptions.RemoveEmptyEntries);
+            var parts = target.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) return;
 
             DebugLog($"NavigateToPath: target=[{targetPath}] clean=[{target}] parts={parts.Length}");

@@ -85,7 +85,7 @@ public static class ServiceInstaller
     /// <summary>Install (or reinstall) the service. Run elevated. Returns 0 on success.</summary>
     public static int Install()
     {
-        var exe = Environment.ProcessPath ?? "";
+        var exe = Application.ExecutablePath ?? "";
         if (string.IsNullOrEmpty(exe)) return 1;
         try
         {
@@ -139,7 +139,7 @@ public static class ServiceInstaller
         exitCode = -1;
         try
         {
-            var exe = Environment.ProcessPath ?? "";
+            var exe = Application.ExecutablePath ?? "";
             if (string.IsNullOrEmpty(exe)) return ControlOutcome.Failed;
             using var p = Process.Start(new ProcessStartInfo
                 { FileName = exe, Arguments = arg, UseShellExecute = true, Verb = "runas" });
@@ -279,7 +279,7 @@ public static class ServiceInstaller
                         return start
                             ? (st.dwWin32ExitCode != 0 ? (int)st.dwWin32ExitCode : ERROR_PROCESS_ABORTED)
                             : ERROR_SERVICE_CANNOT_ACCEPT_CTRL;
-                    long limit = Math.Clamp(st.dwWaitHint * 2L, 30000, 90000);
+                    long limit = Math.Min(Math.Max(st.dwWaitHint * 2L, 30000), 90000);
                     if (sw.ElapsedMilliseconds > limit) return ERROR_SERVICE_REQUEST_TIMEOUT;
                     System.Threading.Thread.Sleep(250);
                 }

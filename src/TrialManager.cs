@@ -34,7 +34,7 @@ internal static class TrialManager
     /// <summary>One trial-activity check-in time: from + base + uniform jitter
     /// [0, jitterMax). Each check-in reschedules the next (no fixed grid).</summary>
     private static DateTime Jittered(DateTime from, TimeSpan baseSpan, TimeSpan jitterMax) =>
-        from + baseSpan + TimeSpan.FromSeconds(Random.Shared.NextDouble() * jitterMax.TotalSeconds);
+        from + baseSpan + TimeSpan.FromSeconds(new Random().NextDouble() * jitterMax.TotalSeconds);
 
     // ── Persistence: %APPDATA%\ClaimDisk\usage.json ──
 
@@ -47,7 +47,7 @@ internal static class TrialManager
     /// the saved mode.
     /// </summary>
     private static string ChoicePath =>
-        Path.Combine(Path.GetDirectoryName(Environment.ProcessPath ?? "") ?? "", "usage.txt");
+        Path.Combine(Path.GetDirectoryName(Application.ExecutablePath ?? "") ?? "", "usage.txt");
 
     public static string ModeName => IsBusiness ? "business" : "personal";
 
@@ -158,7 +158,7 @@ internal static class TrialManager
 
             // Random one-to-fifteen-minute spread after startup.
             await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(
-                60 + Random.Shared.NextDouble() * 14 * 60));
+                60 + new Random().NextDouble() * 14 * 60));
             if (LicenseManager.IsLicensed) return;
 
             var body = new

@@ -1,0 +1,3 @@
+namespace DiskClaimerExplorer.Native;
+
+internal sealed class Placeholder { }
