@@ -1,13 +1,20 @@
 #!/usr/bin/env bash
 # Starts Claim Disk (the window, or any of its command-line switches) with the stand-ins of
-# stubs/ on PATH and LD_LIBRARY_PATH, building what is missing first. Without a display it
-# runs under Xvfb.
+# stubs/ on PATH and LD_LIBRARY_PATH, building what is missing first, and points it at the
+# licence-server stand-in (started here unless CLAIMDISK_PORTAL_API is already set). Without a
+# display it runs under Xvfb.
 set -e
 cd "$(dirname "$0")"
 [ -f src/bin/Debug/net48/ClaimDisk.exe ] || dotnet build src/ClaimDisk.csproj -c Debug -nologo -v q
 [ -f stubs/win32/libuser32.so ] || stubs/build.sh
 export PATH="$PWD/stubs/bin:$PATH" LD_LIBRARY_PATH="$PWD/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_IOMAP=all
-if [ -n "$DISPLAY" ]; then
-    exec mono src/bin/Debug/net48/ClaimDisk.exe "$@"
+if [ -z "$CLAIMDISK_PORTAL_API" ]; then
+    port="${CLAIMDISK_LICENSE_PORT:-8787}"
+    stubs/license-server "$port" 2>/dev/null &
+    server=$!
+    trap 'kill $server 2>/dev/null' EXIT
+    export CLAIMDISK_PORTAL_API="http://127.0.0.1:$port"
 fi
-exec xvfb-run -a mono src/bin/Debug/net48/ClaimDisk.exe "$@"
+run=(mono src/bin/Debug/net48/ClaimDisk.exe "$@")
+[ -n "$DISPLAY" ] || run=(xvfb-run -a "${run[@]}")
+"${run[@]}"

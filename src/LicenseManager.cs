@@ -45,7 +45,11 @@ internal static class LicenseManager
     // fingerprint, so it must NOT be changed without re-issuing every installed license.
     public const string KeyPrefix = "CD";
     public const string PortalBase = "https://billing.portal.example";
-    internal const string PortalApi = "https://billing.portal.example/assets/components/licenseportal";
+    // CLAIMDISK_PORTAL_API points the client at another license server (a local stand-in, say).
+    internal static readonly string PortalApi =
+        Environment.GetEnvironmentVariable("CLAIMDISK_PORTAL_API") is { Length: > 0 } api
+            ? api.TrimEnd('/')
+            : "https://billing.portal.example/assets/components/licenseportal";
     public const string BuyUrl = "https://billing.portal.example/buy?app=claim-disk";
 
     // Per-seat pricing (one seat = one computer), shown in the About dialog.
@@ -54,9 +58,9 @@ internal static class LicenseManager
         "Medium-sized Organization, 11–50 seats:  $14.99 per seat\n" +
         "Over 50 seats:  $9.99 per seat";
 
-    private const string ActivateUrl = PortalApi + "/activate.php";
-    private const string CheckUrl = PortalApi + "/check.php";
-    private const string DeactivateUrl = PortalApi + "/deactivate.php";
+    private static readonly string ActivateUrl = PortalApi + "/activate.php";
+    private static readonly string CheckUrl = PortalApi + "/check.php";
+    private static readonly string DeactivateUrl = PortalApi + "/deactivate.php";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     public const int RevalidationIntervalDays = 30;
