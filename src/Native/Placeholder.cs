@@ -1,3 +1,0 @@
-namespace DiskClaimerExplorer.Native;
-
-internal sealed class Placeholder { }
