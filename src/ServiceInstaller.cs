@@ -25,15 +25,15 @@ public static class ServiceInstaller
 
     // advapi32 handles for controlling the already-installed service synchronously so the app can
     // surface a real failure. The install/remove paths shell out to sc.exe.
-    private const uint SCM_CONNECT = 0x0001;           // SC_MANAGER_CONNECT
-    private const uint SVC_QUERY_STATUS = 0x0004;      // SERVICE_QUERY_STATUS
+    internal const uint SCM_CONNECT = 0x0001;           // SC_MANAGER_CONNECT
+    internal const uint SVC_QUERY_STATUS = 0x0004;      // SERVICE_QUERY_STATUS
     private const uint SVC_START = 0x0010;             // SERVICE_START
     private const uint SVC_STOP = 0x0020;              // SERVICE_STOP
     private const uint SVC_CONTROL_STOP = 0x00000001;  // SERVICE_CONTROL_STOP
-    private const uint SVC_STATE_STOPPED = 1;          // SERVICE_STOPPED
-    private const uint SVC_STATE_START_PENDING = 2;    // SERVICE_START_PENDING
-    private const uint SVC_STATE_STOP_PENDING = 3;     // SERVICE_STOP_PENDING
-    private const uint SVC_STATE_RUNNING = 4;          // SERVICE_RUNNING
+    internal const uint SVC_STATE_STOPPED = 1;          // SERVICE_STOPPED
+    internal const uint SVC_STATE_START_PENDING = 2;    // SERVICE_START_PENDING
+    internal const uint SVC_STATE_STOP_PENDING = 3;     // SERVICE_STOP_PENDING
+    internal const uint SVC_STATE_RUNNING = 4;          // SERVICE_RUNNING
     // Win32 error codes the Svc* paths below special-case:
     private const int ERROR_SERVICE_ALREADY_RUNNING = 1056;    // ERROR_SERVICE_ALREADY_RUNNING
     private const int ERROR_SERVICE_CANNOT_ACCEPT_CTRL = 1061; // ERROR_SERVICE_CANNOT_ACCEPT_CTRL
@@ -42,7 +42,7 @@ public static class ServiceInstaller
     private const int ERROR_PROCESS_ABORTED = 1067;            // ERROR_PROCESS_ABORTED
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct SvcStatus
+    internal struct SvcStatus
     {
         public uint dwServiceType;
         public uint dwCurrentState;
@@ -54,17 +54,17 @@ public static class ServiceInstaller
     }
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern nint OpenSCManagerW(string? machine, string? database, uint access);
+    internal static extern nint OpenSCManagerW(string? machine, string? database, uint access);
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern nint OpenServiceW(nint scm, string name, uint access);
+    internal static extern nint OpenServiceW(nint scm, string name, uint access);
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool StartServiceW(nint service, uint argc, nint argv);
     [DllImport("advapi32.dll", SetLastError = true)]
     private static extern bool ControlService(nint service, uint control, ref SvcStatus status);
     [DllImport("advapi32.dll", SetLastError = true)]
-    private static extern bool QueryServiceStatus(nint service, ref SvcStatus status);
+    internal static extern bool QueryServiceStatus(nint service, ref SvcStatus status);
     [DllImport("advapi32.dll", SetLastError = true)]
-    private static extern bool CloseServiceHandle(nint handle);
+    internal static extern bool CloseServiceHandle(nint handle);
 
     /// <summary>Run <c>sc.exe</c> with the given arguments; returns its exit code (-1 on error).</summary>
     private static int Sc(string args)
