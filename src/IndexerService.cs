@@ -186,8 +186,7 @@ public static class IndexerService
 
         private void ReloadConfigIfChanged()
         {
-            var info = new FileInfo(ServiceStore.ConfigPath);
-            var stamp = info.Exists ? (info.LastWriteTimeUtc, info.Length) : default;
+            var stamp = ConfigStamp();
             if (stamp == _configStamp) return;
             ServiceConfig config;
             try { config = ServiceStore.LoadConfig(); }
@@ -200,6 +199,12 @@ public static class IndexerService
             if (_configStamp != default) Log("configuration changed");
             _configStamp = stamp;
             Apply(config);
+        }
+
+        private static (DateTime, long) ConfigStamp()
+        {
+            var info = new FileInfo(ServiceStore.ConfigPath);
+            return info.Exists ? (info.LastWriteTimeUtc, info.Length) : default;
         }
 
         private void Apply(ServiceConfig config)
@@ -278,7 +283,7 @@ public static class IndexerService
                 var entry = config.Find(location);
                 if (entry == null) config.Locations.Add(entry = new MonitoredLocation { Path = location, Enabled = true });
                 entry.Enabled = true;
-                try { ServiceStore.SaveConfig(config); }
+                try { ServiceStore.SaveConfig(config); _configStamp = ConfigStamp(); }
                 catch (Exception e) { Log("the configuration could not be saved: " + e.Message); }
                 Apply(config);
                 if (_watches.TryGetValue(ServiceStore.LocationKey(location), out var w)) Scan(w);
