@@ -364,15 +364,15 @@ public static class IndexerService
             {
                 if (path.StartsWith(@"\\", StringComparison.Ordinal) && !string.IsNullOrEmpty(w.Location.Username))
                 {
-                    share = ShareOf(path);
-                    var res = new NetResource { dwType = RESOURCETYPE_DISK, lpRemoteName = share };
+                    var remote = ShareOf(path);
+                    var res = new NetResource { dwType = RESOURCETYPE_DISK, lpRemoteName = remote };
                     int rc = WNetAddConnection2W(ref res, ServiceStore.UnprotectSecret(w.Location.PasswordProtected), w.Location.Username, 0);
                     if (rc != 0)
                     {
-                        Fail(w, $"Unreachable: {share} refused {w.Location.Username} (error {rc})");
-                        share = null;
+                        Fail(w, $"Unreachable: {remote} refused {w.Location.Username} (error {rc})");
                         return;
                     }
+                    share = remote;
                     Log($"connected to {share} as {w.Location.Username}");
                 }
                 if (!Directory.Exists(path))

@@ -51,7 +51,7 @@ internal static class Program {
                     bool ok = (string.IsNullOrEmpty(blob) ? null : ServiceStore.UnprotectSecret(blob)) == plain;
                     Console.WriteLine(ok ? "PASS: dpapi round-trip" : "FAIL: dpapi round-trip");
                     foreach (var letter in ServiceStore.PersistentMappedLetters())
-                        Console.WriteLine($"[info] mapped {letter}: -> {ServiceStore.ResolveDriveToUnc(letter) ?? "(unresolved)"} | {letter}:\\sub -> {ServiceStore.TranslateMappedPath($@"{letter}:\sub", false)}");
+                        Console.WriteLine($"[info] mapped {letter}: -> {ServiceStore.ResolveDriveToUnc(letter) ?? "(unresolved)"} | {letter}:\\sub -> {ServiceStore.TranslateMappedPath($@"{letter}:\sub", true)}");
                     return ok ? 0 : 1;
                 }
                 case "--selftest-snapshot":
