@@ -489,9 +489,12 @@ public static class IndexerService
         private void PublishIfChanged()
         {
             if (!_statusChanged) return;
-            _statusChanged = false;
-            try { ServiceStore.SaveStatus(new ServiceStatus { UpdatedUtc = DateTime.UtcNow, Locations = _statuses.Values.ToList() }); }
-            catch (Exception e) { Log("the status could not be written: " + e.Message); }
+            try
+            {
+                ServiceStore.SaveStatus(new ServiceStatus { UpdatedUtc = DateTime.UtcNow, Locations = _statuses.Values.ToList() });
+                _statusChanged = false;
+            }
+            catch (Exception e) { Log("the status could not be written (tried again later): " + e.Message); }
         }
 
         private void Log(string line)
