@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")"
 [ -f src/bin/Debug/net48/ClaimDisk.exe ] || dotnet build src/ClaimDisk.csproj -c Debug -nologo -v q
-[ -f stubs/win32/libuser32.so ] || stubs/build.sh
+[ -f stubs/win32/libuser32.so ] && [ -f stubs/win32/libshell32.so ] || stubs/build.sh
 export PATH="$PWD/stubs/bin:$PATH" LD_LIBRARY_PATH="$PWD/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_IOMAP=all
 if [ -n "$DISPLAY" ]; then
     exec mono src/bin/Debug/net48/ClaimDisk.exe "$@"
