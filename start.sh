@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")"
 [ -f src/bin/Debug/net48/ClaimDisk.exe ] || dotnet build src/ClaimDisk.csproj -c Debug -nologo -v q
-[ -f stubs/win32/libuser32.so ] && [ -f stubs/win32/libshell32.so ] || stubs/build.sh
+for c in stubs/win32/*.c; do [ -f "stubs/win32/lib$(basename "$c" .c).so" ] || { stubs/build.sh; break; }; done
 export PATH="$PWD/stubs/bin:$PATH" LD_LIBRARY_PATH="$PWD/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_IOMAP=all
 if [ -n "$DISPLAY" ]; then
     exec mono src/bin/Debug/net48/ClaimDisk.exe "$@"
