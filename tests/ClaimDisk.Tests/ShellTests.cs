@@ -1,0 +1,137 @@
+using System.Reflection;
+using DiskClaimerExplorer;
+
+namespace ClaimDisk.Tests;
+
+// Jobs G10/G11 through MainForm with the shell32 stand-in: a temp folder is scanned as the window
+// scans it, rows are picked as the user picks them, and the window's own handlers run.
+public sealed class ShellTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "claimdisk-shell-" + Guid.NewGuid().ToString("N"));
+    private readonly string _trash;
+    private readonly MainForm _form;
+    private readonly ListView _list;
+    private readonly System.Windows.Forms.Timer _dialogs = new() { Interval = 50 };
+    private DialogResult _answer = DialogResult.No;
+
+    public ShellTests()
+    {
+        Directory.CreateDirectory(Path.Combine(_dir, "root", "sub"));
+        File.WriteAllBytes(Path.Combine(_dir, "root", "big.bin"), new byte[20000]);
+        File.WriteAllBytes(Path.Combine(_dir, "root", "small.txt"), new byte[10]);
+        File.WriteAllBytes(Path.Combine(_dir, "root", "sub", "inner.txt"), new byte[5000]);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
+        _trash = Path.Combine(_dir, "data", "Trash", "files");
+
+        _form = new MainForm();
+        _ = _form.Handle;
+        _list = Get<ListView>("_listView");
+        _ = _list.Handle;
+        Call("StartDirectoryScan", Path.Combine(_dir, "root"), "");
+        for (var until = DateTime.Now.AddSeconds(20); !Get<bool>("_scanComplete") && DateTime.Now < until;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        Assert.True(Get<bool>("_scanComplete"));
+
+        // Answers the window's own Yes/No dialog with _answer; any other dialog (a failure report)
+        // is closed, so a broken job fails its test instead of blocking it.
+        _dialogs.Tick += (_, _) =>
+        {
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f != _form && f.Visible).ToList())
+            {
+                if (dialog.Text.StartsWith("Permanently Delete")) dialog.DialogResult = _answer;
+                else dialog.Close();
+            }
+        };
+        _dialogs.Start();
+    }
+
+    public void Dispose()
+    {
+        _dialogs.Dispose();
+        _form.Dispose();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!;
+    private void Set(string field, object value) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_form, value);
+    private object? Call(string method, params object?[] args) => typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_form, args);
+    private string Status => Get<ToolStripStatusLabel>("_statusLabel").Text;
+
+    private FfiRow Row(int viewIndex)
+    {
+        var h = Get<IntPtr>("_scanHandle");
+        Assert.Equal(0, NativeMethods.scanner_get_row(h, (uint)Call("ToScannerIndex", viewIndex)!, out var row));
+        return row;
+    }
+
+    private List<string> Names() => Enumerable.Range(0, _list.VirtualListSize)
+        .Select(i => Row(i)).Select(r => NativeMethods.GetFfiString(r.NamePtr, r.NameLen)).ToList();
+
+    private int Select(string name)
+    {
+        int i = Names().IndexOf(name);
+        Assert.True(i >= 0, name + " is not listed");
+        _list.SelectedIndices.Clear();
+        _list.SelectedIndices.Add(i);
+        return i;
+    }
+
+    [Fact]
+    public void DeleteMovesTheFileToTheTrashAndDropsItsRow()
+    {
+        Select("big.bin");
+        Call("DoDelete", false);
+        Assert.Equal("Moved 1 item to Recycle Bin", Status);
+        Assert.False(File.Exists(Path.Combine(_dir, "root", "big.bin")));
+        Assert.True(File.Exists(Path.Combine(_trash, "big.bin")));
+        Assert.DoesNotContain("big.bin", Names());
+    }
+
+    [Fact]
+    public void DeletePermanentlyAsksFirstAndRemovesOnlyOnYes()
+    {
+        string path = Path.Combine(_dir, "root", "sub");
+        Select("sub");
+        _answer = DialogResult.No;
+        Call("DoDelete", true);
+        Assert.True(Directory.Exists(path));
+
+        Select("sub");
+        _answer = DialogResult.Yes;
+        Call("DoDelete", true);
+        Assert.False(Directory.Exists(path));
+        Assert.False(Directory.Exists(_trash) && Directory.EnumerateFileSystemEntries(_trash).Any());
+        Assert.Equal("Permanently deleted 1 item", Status);
+        Assert.DoesNotContain("sub", Names());
+    }
+
+    [Fact]
+    public void CtrlASelectsEveryRowAndTheStatusBarSumsThem()
+    {
+        Call("OnListViewKeyDown", _list, new KeyEventArgs(Keys.Control | Keys.A));
+        int rows = _list.VirtualListSize;
+        Assert.True(rows >= 4);
+        Assert.Equal(rows, _list.SelectedIndices.Count);
+        ulong sum = 0;
+        for (int i = 0; i < rows; i++) sum += Row(i).Size;
+        Assert.EndsWith(" selected — " + NativeMethods.FormatSize(sum), Get<ToolStripStatusLabel>("_itemCountLabel").Text);
+    }
+
+    [Fact]
+    public void PropertiesOfOneItemReachTheShellAndReportItsError()
+    {
+        string path = Path.Combine(_dir, "root", "small.txt");
+        Select("small.txt");
+        Set("_contextPath", path);  // as OnContextMenuOpening sets it for the row under the cursor
+        Call("OnContextProperties", null, EventArgs.Empty);
+        Assert.DoesNotContain("Properties failed", Status);
+
+        File.Delete(path);
+        Call("OnContextProperties", null, EventArgs.Empty);
+        Assert.Equal($"Properties failed for: {path} (error 2)", Status);
+    }
+}
