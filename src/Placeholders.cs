@@ -3,8 +3,4 @@ using DiskClaimerExplorer;
 
 namespace DiskClaimerExplorer
 {
-    internal sealed class ServiceSettingsForm : Form
-    {
-        public ServiceSettingsForm() => throw new NotImplementedException("issue 6: the Service Settings dialog");
-    }
 }
