@@ -186,6 +186,7 @@ public partial class MainForm : Form
             Overflow = ToolStripItemOverflow.Never
         };
         _filterBox.TextChanged += OnFilterChanged;
+        _filterBox.TextBox.MinimumSize = new Size(380, 0);   // Mono 6.8 lays a ToolStripTextBox out 0 px wide otherwise
         _toolStrip.Items.Add(_filterBox);
         SetCueText(_filterBox.TextBox, "E.g. *.xlsx   C:\\Users\\*.pdf   Downloads\\*.iso");
         _filterBox.ToolTipText =
