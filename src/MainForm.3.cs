@@ -294,7 +294,7 @@ namespace DiskClaimerExplorer
             // The added backslash stops "C:\Foo" from matching "C:\FooBar". Only the folder itself
             // or paths below it pass.
             return path.Equals(_scopePath, StringComparison.OrdinalIgnoreCase)
-                || path.StartsWith(_scopePath + "\\", StringComparison.OrdinalIgnoreCase);
+                || path.StartsWith(_scopePath + Sep, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -309,25 +309,25 @@ namespace DiskClaimerExplorer
             if (_scanHandle == IntPtr.Zero)
                 return -1;
 
-            string target = StripNtPrefix(targetPath).TrimEnd('\\');
+            string target = StripNtPrefix(targetPath).TrimEnd(Sep);
 
             // Rebasing example: with a scan root of "D:\Work\Proj" and a target of
             // "D:\Work\Proj\src", nameOnly is "Proj" and rest is "src", so the search runs on
             // "Proj\src". A target outside the root returns -1.
             if (_isDirectoryScan && !string.IsNullOrEmpty(_directoryScanPath))
             {
-                string root = StripNtPrefix(_directoryScanPath).TrimEnd('\\');
+                string root = StripNtPrefix(_directoryScanPath).TrimEnd(Sep);
                 if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                     return -1;
-                int bs = root.LastIndexOf('\\');
+                int bs = root.LastIndexOf(Sep);
                 string nameOnly = bs >= 0 ? root.Substring(bs + 1) : root;
                 string rest = target.Length > root.Length ? target.Substring(root.Length + 1) : "";
-                target = rest.Length > 0 ? nameOnly + "\\" + rest : nameOnly;
+                target = rest.Length > 0 ? nameOnly + Sep + rest : nameOnly;
             }
 
             // For a drive scan, "C:\Users\Bob" splits into "C:", "Users" and "Bob". Component n is
             // looked for among rows at depth n.
-            string[] components = target.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] components = PathParts(target, Sep);
             if (components.Length == 0)
                 return -1;
 
@@ -358,14 +358,14 @@ namespace DiskClaimerExplorer
 
                     // Names are compared case-insensitively, with a trailing backslash trimmed, so
                     // a root row named "C:\" matches "C:".
-                    string name = NativeMethods.GetFfiString(r.NamePtr, r.NameLen).TrimEnd('\\');
+                    string name = NativeMethods.GetFfiString(r.NamePtr, r.NameLen).TrimEnd(Sep);
                     if (!string.Equals(name, components[level], StringComparison.OrdinalIgnoreCase))
                         continue;
 
                     // The full-path suffix check rejects a same-named folder reached through a
                     // different parent. Rows with an empty full path skip this check.
                     string fullPath = StripNtPrefix(NativeMethods.GetFfiString(r.FullPathPtr, r.FullPathLen)).TrimEnd('\\');
-                    if (fullPath.Length > 0 && !fullPath.EndsWith(string.Join("\\", components, 0, level + 1), StringComparison.OrdinalIgnoreCase))
+                    if (fullPath.Length > 0 && !fullPath.EndsWith(string.Join(Sep.ToString(), components, 0, level + 1), StringComparison.OrdinalIgnoreCase))
                         continue;
 
                     // Intermediate folders are always expanded so their children become rows to
@@ -404,13 +404,13 @@ namespace DiskClaimerExplorer
             if (_scanHandle == IntPtr.Zero || !_scanComplete)
                 return false;
 
-            string path = StripNtPrefix(folderPath).TrimEnd('\\');
+            string path = StripNtPrefix(folderPath).TrimEnd(Sep);
 
             if (!LocationInCurrentTree(path))
                 return false;
 
             // The root itself → just leave any scope.
-            string root = StripNtPrefix(_scanRootPath ?? "").TrimEnd('\\');
+            string root = StripNtPrefix(_scanRootPath ?? "").TrimEnd(Sep);
             // Asking for the scan root returns true after leaving any scope. ExitScope does
             // nothing if no scope was active.
             if (path.Equals(root, StringComparison.OrdinalIgnoreCase))
@@ -957,7 +957,7 @@ namespace DiskClaimerExplorer
                 // UNC paths keep the server\share pair as ONE segment.
                 bool unc = cleanPath.StartsWith(@"\\", StringComparison.Ordinal);
                 // Both slash kinds split, and empty parts are dropped.
-                string[] parts = cleanPath.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = PathParts(cleanPath, '\\', '/');
 
                 // With lastIsFile set, "C:\Users\Bob\a.txt" gives the segments "C:\", "Users" and
                 // "Bob", with full paths "C:\", "C:\Users" and "C:\Users\Bob".
@@ -978,11 +978,11 @@ namespace DiskClaimerExplorer
                     if (uncRoot.Length > 0)
                         fullAccum = uncRoot + @"\" + string.Join(@"\", parts, 2, i - 1);
                     else if (i == 0)
-                        fullAccum = parts[0] + @"\";  // root: "C:\"
+                        fullAccum = parts[0] + Sep;  // root: "C:\"
                     else
-                        fullAccum = string.Join(@"\", parts, 0, i + 1);
+                        fullAccum = string.Join(Sep.ToString(), parts, 0, i + 1);
 
-                    string segmentText = parts[i];
+                    string segmentText = parts[i].Length > 0 ? parts[i] : fullAccum;
                     // A leading drive part such as "c:" is shown as "C:\".
                     if (i == 0 && segmentText.Length >= 1 && segmentText.Length <= 3 && char.IsLetter(segmentText[0]) && (segmentText.Length == 1 || segmentText[1] == ':'))
                     {

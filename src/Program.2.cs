@@ -403,7 +403,7 @@ public partial class MainForm : Form
         if (itemsToDelete.Count == 0) return;
         // Each prefix ends in a backslash, so a selected C:\foo matches C:\foo\x but not
         // C:\foobar.
-        var dirPrefixes = itemsToDelete.Where(t => t.isDir).Select(t => StripNtPrefix(t.path).TrimEnd('\\') + "\\").ToList();
+        var dirPrefixes = itemsToDelete.Where(t => t.isDir).Select(t => StripNtPrefix(t.path).TrimEnd(Sep) + Sep).ToList();
 
         // remove any file/folder whose path is inside a selected folder
         itemsToDelete.RemoveAll(t =>

@@ -11,12 +11,12 @@ namespace DiskClaimerExplorer
         {
             if (string.IsNullOrEmpty(targetPath) || _scanHandle == IntPtr.Zero) return;
 
-            var target = StripNtPrefix(targetPath).TrimEnd('\\');
+            var target = StripNtPrefix(targetPath).TrimEnd(Sep);
 
             if (IsSearchView && _scanComplete && ScopeToKeepingFilters(target)) return;
 
             if (_scopePath != null && !target.Equals(_scopePath, StringComparison.OrdinalIgnoreCase) &&
-                !target.StartsWith(_scopePath + "\\", StringComparison.OrdinalIgnoreCase))
+                !target.StartsWith(_scopePath + Sep, StringComparison.OrdinalIgnoreCase))
                 ExitScope();
 
             if (!_isDirectoryScan)
@@ -25,10 +25,10 @@ namespace DiskClaimerExplorer
                 return;
             }
 
-            var root = StripNtPrefix(_directoryScanPath ?? "").TrimEnd('\\');
-            var insideDirectoryTree = root.Length > 0 &&
+            var root = StripNtPrefix(_directoryScanPath ?? "").TrimEnd(Sep);
+            var insideDirectoryTree = (root.Length > 0 || EmptyIsRoot) &&
                 (string.Equals(target, root, StringComparison.OrdinalIgnoreCase) ||
-                 target.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase));
+                 target.StartsWith(root + Sep, StringComparison.OrdinalIgnoreCase));
 
             if (!insideDirectoryTree)
             {
@@ -36,10 +36,10 @@ namespace DiskClaimerExplorer
                 return;
             }
 
-            var lastSlash = root.LastIndexOf('\\');
+            var lastSlash = root.LastIndexOf(Sep);
             var folderName = lastSlash >= 0 ? root.Substring(lastSlash + 1) : root;
             var remainder = target.Length > root.Length ? target.Substring(root.Length + 1) : "";
-            NavigateToPath(remainder.Length > 0 ? folderName + "\\" + remainder : folderName);
+            NavigateToPath(remainder.Length > 0 ? folderName + Sep + remainder : folderName);
         }
 
         private void RecordNavigation(string newLocation)
@@ -88,11 +88,11 @@ namespace DiskClaimerExplorer
         private bool LocationInCurrentTree(string loc)
         {
             if (_scanHandle == IntPtr.Zero || string.IsNullOrEmpty(_scanRootPath)) return false;
-            var p = StripNtPrefix(loc).TrimEnd('\\');
-            var root = StripNtPrefix(_scanRootPath).TrimEnd('\\');
-            if (root.Length == 0 || p.Length == 0) return false;
+            var p = StripNtPrefix(loc).TrimEnd(Sep);
+            var root = StripNtPrefix(_scanRootPath).TrimEnd(Sep);
+            if (!EmptyIsRoot && (root.Length == 0 || p.Length == 0)) return false;
             return p.Equals(root, StringComparison.OrdinalIgnoreCase) ||
-                   p.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase);
+                   p.StartsWith(root + Sep, StringComparison.OrdinalIgnoreCase);
         }
 
         private void NavigateToLocation(string loc)
@@ -119,10 +119,10 @@ namespace DiskClaimerExplorer
         {
             if (_scanHandle == IntPtr.Zero || !_scanComplete) return false;
 
-            var trimmed = StripNtPrefix(folder).TrimEnd('\\');
+            var trimmed = StripNtPrefix(folder).TrimEnd(Sep);
             if (!LocationInCurrentTree(trimmed)) return false;
 
-            var root = StripNtPrefix(_scanRootPath ?? "").TrimEnd('\\');
+            var root = StripNtPrefix(_scanRootPath ?? "").TrimEnd(Sep);
             bool atRoot = trimmed.Equals(root, StringComparison.OrdinalIgnoreCase);
 
             BeginBusy("Moving to " + (atRoot ? _scanRootPath : trimmed) + "…");
@@ -314,11 +314,11 @@ namespace DiskClaimerExplorer
 
         private void NavigateToPath(string targetPath)
         {
-            if (_scanHandle == IntPtr.Zero || string.IsNullOrEmpty(targetPath)) return;
+            if (_scanHandle == IntPtr.Zero || targetPath == null || targetPath.Length == 0 && !EmptyIsRoot) return;
             EnsurePathsLoaded();
 
             var target = StripNtPrefix(targetPath).TrimEnd('\\');
-            var parts = target.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            var parts = PathParts(target, Sep);
             if (parts.Length == 0) return;
 
             DebugLog($"NavigateToPath: target=[{targetPath}] clean=[{target}] parts={parts.Length}");
@@ -339,7 +339,7 @@ namespace DiskClaimerExplorer
 
                     if (row.Depth == (uint)depth)
                     {
-                        var rowName = NativeMethods.GetFfiString(row.NamePtr, row.NameLen).TrimEnd('\\');
+                        var rowName = NativeMethods.GetFfiString(row.NamePtr, row.NameLen).TrimEnd(Sep);
                         if (!string.Equals(rowName, name, StringComparison.OrdinalIgnoreCase)) continue;
 
                         // Verify the full path matches (not just the name at this depth)
@@ -347,7 +347,7 @@ namespace DiskClaimerExplorer
                         if (!string.IsNullOrEmpty(rowPath))
                         {
                             var rowNorm = StripNtPrefix(rowPath).TrimEnd('\\');
-                            var expectedPrefix = string.Join("\\", parts, 0, depth + 1);
+                            var expectedPrefix = string.Join(Sep.ToString(), parts, 0, depth + 1);
                             if (!rowNorm.EndsWith(expectedPrefix, StringComparison.OrdinalIgnoreCase)) continue;
                         }
 
@@ -373,7 +373,7 @@ namespace DiskClaimerExplorer
 
                 if (!found && !isLast)
                 {
-                    var partialPath = string.Join("\\", parts, 0, depth + 1);
+                    var partialPath = string.Join(Sep.ToString(), parts, 0, depth + 1);
                     count = NativeMethods.scanner_get_row_count(_scanHandle);
                     for (uint i = 0; i < count; i++)
                     {
@@ -468,12 +468,12 @@ namespace DiskClaimerExplorer
         private static System.Text.RegularExpressions.Regex? WildcardToPathRegex(string pattern)
         {
             if (string.IsNullOrEmpty(pattern)) return null;
-            string norm = pattern.Replace('/', '\\');
+            string norm = pattern.Replace(OtherSep, Sep);
             string escaped = System.Text.RegularExpressions.Regex.Escape(norm)
                 .Replace(@"\*", ".*")
                 .Replace(@"\?", ".");
             bool hasWildcard = norm.Contains('*') || norm.Contains('?');
-            bool isAbsolute = norm.Length >= 3 && char.IsLetter(norm[0]) && norm[1] == ':' && norm[2] == '\\';
+            bool isAbsolute = norm.Length >= 3 && char.IsLetter(norm[0]) && norm[1] == ':' && norm[2] == '\\' || EmptyIsRoot && norm.StartsWith("/");
             bool requireEnd = hasWildcard && !norm.EndsWith("*");   // a trailing '*' lets it continue below
             string rx = (isAbsolute ? "^" : "") + escaped + (requireEnd ? "$" : "");
             return new System.Text.RegularExpressions.Regex(rx,
@@ -529,7 +529,7 @@ namespace DiskClaimerExplorer
             // end-anchored, so a bare file-name filter can't scoop up the folder's contents.
             bool isFolderPrefix = pathFilter && !_wildcardFilter!.Contains('*') && !_wildcardFilter.Contains('?');
             string prefixNorm = isFolderPrefix
-                ? _wildcardFilter!.Replace('/', '\\').TrimEnd('\\')
+                ? _wildcardFilter!.Replace(OtherSep, Sep).TrimEnd(Sep)
                 : "";
             var wildcardRegex = hasWildcard && !isFolderPrefix
                 ? (pathFilter ? WildcardToPathRegex(_wildcardFilter!) : WildcardToRegex(_wildcardFilter!))
@@ -559,7 +559,7 @@ namespace DiskClaimerExplorer
                             {
                                 if (string.IsNullOrEmpty(dp)) continue;
                                 if (string.Equals(nRp, dp, StringComparison.OrdinalIgnoreCase) ||
-                                    nRp.StartsWith(dp + "\\", StringComparison.OrdinalIgnoreCase))
+                                    nRp.StartsWith(dp + Sep, StringComparison.OrdinalIgnoreCase))
                                 { del = true; break; }
                             }
                             if (del) continue;
@@ -581,7 +581,7 @@ namespace DiskClaimerExplorer
                         if (string.IsNullOrEmpty(samplePath) && !string.IsNullOrEmpty(full)) samplePath = full;
                         if (string.IsNullOrEmpty(full)) continue;
                         if (!full.Equals(prefixNorm, StringComparison.OrdinalIgnoreCase) &&
-                            !full.StartsWith(prefixNorm + "\\", StringComparison.OrdinalIgnoreCase))
+                            !full.StartsWith(prefixNorm + Sep, StringComparison.OrdinalIgnoreCase))
                             continue;
                         pathMatches++;
                     }
