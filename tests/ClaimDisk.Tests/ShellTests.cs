@@ -3,25 +3,22 @@ using DiskClaimerExplorer;
 
 namespace ClaimDisk.Tests;
 
-// Jobs G10/G11 through MainForm with the shell32 stand-in: a temp folder is scanned as the window
-// scans it, rows are picked as the user picks them, and the window's own handlers run.
-public sealed class ShellTests : IDisposable
+// A window that scanned a temp folder (root: big.bin, small.txt, sub/inner.txt) as it scans one,
+// with its members reached by reflection: the shell and navigation tests run their jobs on it.
+public abstract class ScannedWindow : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "claimdisk-shell-" + Guid.NewGuid().ToString("N"));
-    private readonly string _trash;
-    private readonly MainForm _form;
-    private readonly ListView _list;
+    protected readonly string _dir = Path.Combine(Path.GetTempPath(), "claimdisk-shell-" + Guid.NewGuid().ToString("N"));
+    protected readonly MainForm _form;
+    protected readonly ListView _list;
     private readonly System.Windows.Forms.Timer _dialogs = new() { Interval = 50 };
-    private DialogResult _answer = DialogResult.No;
+    protected DialogResult _answer = DialogResult.No;
 
-    public ShellTests()
+    protected ScannedWindow()
     {
         Directory.CreateDirectory(Path.Combine(_dir, "root", "sub"));
         File.WriteAllBytes(Path.Combine(_dir, "root", "big.bin"), new byte[20000]);
         File.WriteAllBytes(Path.Combine(_dir, "root", "small.txt"), new byte[10]);
         File.WriteAllBytes(Path.Combine(_dir, "root", "sub", "inner.txt"), new byte[5000]);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
-        _trash = Path.Combine(_dir, "data", "Trash", "files");
 
         _form = new MainForm();
         _ = _form.Handle;
@@ -48,36 +45,54 @@ public sealed class ShellTests : IDisposable
         _dialogs.Start();
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         _dialogs.Dispose();
         _form.Dispose();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
-    private T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!;
-    private void Set(string field, object value) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_form, value);
-    private object? Call(string method, params object?[] args) => typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_form, args);
-    private string Status => Get<ToolStripStatusLabel>("_statusLabel").Text;
+    protected T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!;
+    protected void Set(string field, object value) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_form, value);
+    protected object? Call(string method, params object?[] args) => typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_form, args);
+    protected string Status => Get<ToolStripStatusLabel>("_statusLabel").Text;
 
-    private FfiRow Row(int viewIndex)
+    protected FfiRow Row(int viewIndex)
     {
         var h = Get<IntPtr>("_scanHandle");
         Assert.Equal(0, NativeMethods.scanner_get_row(h, (uint)Call("ToScannerIndex", viewIndex)!, out var row));
         return row;
     }
 
-    private List<string> Names() => Enumerable.Range(0, _list.VirtualListSize)
+    protected List<string> Names() => Enumerable.Range(0, _list.VirtualListSize)
         .Select(i => Row(i)).Select(r => NativeMethods.GetFfiString(r.NamePtr, r.NameLen)).ToList();
 
-    private int Select(string name)
+    protected int Select(string name)
     {
         int i = Names().IndexOf(name);
         Assert.True(i >= 0, name + " is not listed");
         _list.SelectedIndices.Clear();
         _list.SelectedIndices.Add(i);
         return i;
+    }
+}
+
+// Jobs G10/G11 through MainForm with the shell32 stand-in: rows are picked as the user picks them,
+// and the window's own handlers run.
+public sealed class ShellTests : ScannedWindow
+{
+    private readonly string _trash;
+
+    public ShellTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
+        _trash = Path.Combine(_dir, "data", "Trash", "files");
+    }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
     }
 
     [Fact]

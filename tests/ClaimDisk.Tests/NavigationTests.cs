@@ -1,0 +1,83 @@
+namespace ClaimDisk.Tests;
+
+// Jobs G6, G8 and G9 on the host's paths: the window's breadcrumb, history and path filter meet
+// the paths the engine hands out, and moving within the loaded tree rescans nothing.
+public sealed class NavigationTests : ScannedWindow
+{
+    private readonly string _root, _sub;
+
+    public NavigationTests()
+    {
+        _root = Path.Combine(_dir, "root");
+        _sub = Path.Combine(_root, "sub");
+    }
+
+    private List<(string Label, string FullPath, int Left, int Width, bool IsDirectory)> Segments()
+        => Get<List<(string, string, int, int, bool)>>("_breadcrumbSegments");
+
+    private void Click(string name)
+    {
+        Select(name);
+        Call("UpdateSelectionStatus");      // as the selection timer does after a click on the row
+    }
+
+    // Where the window is, and that it is still the scan it loaded.
+    private void AssertAt(string path, IntPtr scan)
+    {
+        Assert.Equal("Navigated to: " + path, Status);
+        Assert.Equal(path, Get<string>("_currentLocation"));
+        Assert.Equal(scan, Get<IntPtr>("_scanHandle"));
+    }
+
+    private List<string> Filter(string text)
+    {
+        Get<ToolStripTextBox>("_filterBox").Text = text;      // its timer applies the filter
+        for (var until = DateTime.Now.AddSeconds(5); Get<object?>("_filterTimer") != null && DateTime.Now < until;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        return Names();
+    }
+
+    [Fact]
+    public void BreadcrumbShowsTheRootedPathAndASegmentMovesIntoItsFolderFromTheLoadedIndex()
+    {
+        Click("sub");
+        var paths = new List<string>();
+        for (string? p = _sub; p != null; p = Path.GetDirectoryName(p)) paths.Insert(0, p);
+        Assert.Equal(paths, Segments().Select(s => s.FullPath));
+        Assert.Equal(paths.Select(p => Path.GetFileName(p) is { Length: > 0 } name ? name : p), Segments().Select(s => s.Label));
+
+        var scan = Get<IntPtr>("_scanHandle");
+        Call("GoToBreadcrumbPath", Segments()[^2].FullPath);   // a click on the "root" segment
+        AssertAt(_root, scan);
+        Assert.Equal("root", Names()[_list.SelectedIndices[0]]);
+
+        Call("CopyBreadcrumbPath");                             // the copy button
+        Assert.Equal("Path copied to clipboard: " + _root, Status);
+    }
+
+    [Fact]
+    public void BackForwardAndUpMoveWithinTheLoadedTree()
+    {
+        var scan = Get<IntPtr>("_scanHandle");
+        Click("sub");
+        Call("NavigateUp");
+        AssertAt(_root, scan);
+        Call("NavigateBack");
+        AssertAt(_sub, scan);
+        Call("NavigateForward");
+        AssertAt(_root, scan);
+    }
+
+    [Fact]
+    public void PathPatternsMatchTheFullPathWithEitherSlash()
+    {
+        Assert.Equal(new[] { "inner.txt" }, Filter(@"sub\*.txt"));
+        Assert.Equal(new[] { "inner.txt" }, Filter("sub/*.txt"));
+        Assert.Equal(new[] { "inner.txt", "sub" }, Filter(_sub).OrderBy(n => n));
+        // A rooted pattern starts at the root, as one with a drive does.
+        Assert.Empty(Filter(Path.DirectorySeparatorChar + Path.Combine("sub", "*.txt")));
+    }
+}
