@@ -44,8 +44,9 @@ public partial class MainForm : Form
 
     void OnListViewMouseMove(object? sender, MouseEventArgs e)
     {
-        var pointResult = _listView.HitTest(e.Location);
-        int idx = pointResult.Item?.Index ?? -1;
+        // Mono's HitTest throws for a point left of or above the list, which a drag out of it reports.
+        var pointResult = _listView.ClientRectangle.Contains(e.Location) ? _listView.HitTest(e.Location) : null;
+        int idx = pointResult?.Item?.Index ?? -1;
 
         if (idx != _hoveredRowIndex)
         {
@@ -275,6 +276,9 @@ public partial class MainForm : Form
         }
         else if (e.Alt && e.KeyCode == Keys.Enter && _listView.SelectedIndices.Count > 0)
         {
+            // _contextPath is the row last right-clicked; the key acts on the selected row.
+            if (_scanHandle != IntPtr.Zero && NativeMethods.scanner_get_row(_scanHandle, ToScannerIndex(_listView.SelectedIndices[0]), out var selected) == 0)
+                _contextPath = NativeMethods.GetFfiString(selected.FullPathPtr, selected.FullPathLen);
             OnContextProperties(sender!, e);
             e.Handled = true;
             e.SuppressKeyPress = true;
@@ -367,6 +371,12 @@ public partial class MainForm : Form
     void OnListViewClick(object? sender, MouseEventArgs e)
     {
         if (_scanHandle == IntPtr.Zero || _listView.VirtualListSize == 0)
+        {
+            return;
+        }
+
+        // Mono also reports a drag released outside the list, where its HitTest can throw.
+        if (!_listView.ClientRectangle.Contains(e.Location))
         {
             return;
         }

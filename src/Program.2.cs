@@ -28,6 +28,19 @@ class FastListView : ListView
     /// </summary>
     public event Action<int>? DividerDoubleClick;
 
+    // Mono's ListView has no native header, so no HDN_DIVIDERDBLCLICK reaches WndProc: its managed
+    // header control raises MouseDoubleClick, with the divider's column in resize_column.
+    public FastListView()
+    {
+        const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        if (typeof(ListView).GetField("header_control", Private)?.GetValue(this) is Control header)
+            header.MouseDoubleClick += (_, _) =>
+            {
+                if (header.GetType().GetField("resize_column", Private)?.GetValue(header) is ColumnHeader column)
+                    DividerDoubleClick?.Invoke(column.Index);
+            };
+    }
+
     /// <summary>
     /// Used here only to send LVM_GETNEXTITEM, reading native focus state without touching the
     /// managed Items collection.

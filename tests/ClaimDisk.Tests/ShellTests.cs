@@ -149,4 +149,36 @@ public sealed class ShellTests : ScannedWindow
         Call("OnContextProperties", null, EventArgs.Empty);
         Assert.Equal($"Properties failed for: {path} (error 2)", Status);
     }
+
+    [Fact]
+    public void AltEnterShowsPropertiesOfTheSelectedRowNotTheLastRightClickedOne()
+    {
+        string path = Path.Combine(_dir, "root", "small.txt");
+        Set("_contextPath", Path.Combine(_dir, "root", "big.bin"));
+        Select("small.txt");
+        File.Delete(path);  // so the shell's failure names the file it was asked about
+        Call("OnListViewKeyDown", _list, new KeyEventArgs(Keys.Alt | Keys.Enter));
+        Assert.Equal($"Properties failed for: {path} (error 2)", Status);
+    }
+
+    // G12 under Mono: a drag (or box selection) out of the list reports points left of it.
+    [Fact]
+    public void DraggingOutOfTheListToItsLeftRaisesNoError()
+    {
+        Call("OnListViewMouseMove", _list, new MouseEventArgs(MouseButtons.Left, 0, -30, 40, 0));
+        Call("OnListViewClick", _list, new MouseEventArgs(MouseButtons.Left, 1, -30, 40, 0));
+    }
+
+    // G14 under Mono: a divider double-click reaches only the list's own header control.
+    [Fact]
+    public void DoubleClickingAColumnDividerFitsThatColumn()
+    {
+        var header = (Control)typeof(ListView).GetField("header_control", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_list)!;
+        _list.Columns[4].Width = 20;
+        int divider = Enumerable.Range(0, 5).Sum(i => _list.Columns[i].Width);
+        foreach (var (name, args) in new[] { ("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, divider, 5, 0)), ("OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, divider, 5, 0)) })
+            typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(header, new object[] { args });
+        Assert.True(_list.Columns[4].Width > 40);
+        Assert.True(Get<bool>("_userResizedColumns"));
+    }
 }
