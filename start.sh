@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Starts Claim Disk (the window, or any of its command-line switches) with the stand-ins of
 # stubs/ on PATH and LD_LIBRARY_PATH, building what is missing first, and points it at the
-# licence-server stand-in (started here unless CLAIMDISK_PORTAL_API is already set). Without a
-# display it runs under Xvfb.
+# licence-server stand-in (started here and left running, unless CLAIMDISK_PORTAL_API is set).
+# Without a display it runs under Xvfb.
 set -e
 cd "$(dirname "$0")"
 [ -f src/bin/Debug/net48/ClaimDisk.exe ] || dotnet build src/ClaimDisk.csproj -c Debug -nologo -v q
@@ -10,9 +10,8 @@ for c in stubs/win32/*.c; do [ -f "stubs/win32/lib$(basename "$c" .c).so" ] || {
 export PATH="$PWD/stubs/bin:$PATH" LD_LIBRARY_PATH="$PWD/stubs/win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_IOMAP=all
 if [ -z "$CLAIMDISK_PORTAL_API" ]; then
     port="${CLAIMDISK_LICENSE_PORT:-8787}"
-    stubs/license-server "$port" 2>/dev/null &
-    server=$!
-    trap 'kill $server 2>/dev/null' EXIT
+    # Left running for a restarted or second window; a later start finds the port taken and uses it.
+    nohup stubs/license-server "$port" >/dev/null 2>&1 &
     export CLAIMDISK_PORTAL_API="http://127.0.0.1:$port"
 fi
 run=(mono src/bin/Debug/net48/ClaimDisk.exe "$@")
