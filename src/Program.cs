@@ -32,7 +32,7 @@ namespace DiskClaimerExplorer
 
             if (!insideDirectoryTree)
             {
-                StartDirectoryScan(target);
+                StartDirectoryScan(target.Length == 0 && EmptyIsRoot ? Sep.ToString() : target);   // the root "/" trims to ""
                 return;
             }
 

@@ -29,17 +29,6 @@ public sealed class NavigationTests : ScannedWindow
         Assert.Equal(scan, Get<IntPtr>("_scanHandle"));
     }
 
-    private List<string> Filter(string text)
-    {
-        Get<ToolStripTextBox>("_filterBox").Text = text;      // its timer applies the filter
-        for (var until = DateTime.Now.AddSeconds(5); Get<object?>("_filterTimer") != null && DateTime.Now < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        return Names();
-    }
-
     [Fact]
     public void BreadcrumbShowsTheRootedPathAndASegmentMovesIntoItsFolderFromTheLoadedIndex()
     {
@@ -56,6 +45,17 @@ public sealed class NavigationTests : ScannedWindow
 
         Call("CopyBreadcrumbPath");                             // the copy button
         Assert.Equal("Path copied to clipboard: " + _root, Status);
+    }
+
+    [Fact]
+    public void RootSegmentAboveAFolderScannedOnItsOwnScansTheRoot()
+    {
+        Click("sub");
+        Call("GoToBreadcrumbPath", Segments()[0].FullPath);   // a click on the "/" segment
+        Assert.Equal("/", Get<string>("_directoryScanPath"));
+        Assert.Equal("/", Get<ToolStripComboBox>("_driveCombo").Text);
+        Assert.Equal("Scanning / ...", Status);
+        Call("OnStopScanClick", null, EventArgs.Empty);
     }
 
     [Fact]

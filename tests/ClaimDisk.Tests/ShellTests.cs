@@ -24,13 +24,7 @@ public abstract class ScannedWindow : IDisposable
         _ = _form.Handle;
         _list = Get<ListView>("_listView");
         _ = _list.Handle;
-        Call("StartDirectoryScan", Path.Combine(_dir, "root"), "");
-        for (var until = DateTime.Now.AddSeconds(20); !Get<bool>("_scanComplete") && DateTime.Now < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        Assert.True(Get<bool>("_scanComplete"));
+        Scan(Path.Combine(_dir, "root"));
 
         // Answers the window's own Yes/No dialog with _answer; any other dialog (a failure report)
         // is closed, so a broken job fails its test instead of blocking it.
@@ -52,6 +46,17 @@ public abstract class ScannedWindow : IDisposable
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
+    protected void Scan(string folder)
+    {
+        Call("StartDirectoryScan", folder, "");
+        for (var until = DateTime.Now.AddSeconds(20); !Get<bool>("_scanComplete") && DateTime.Now < until;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        Assert.True(Get<bool>("_scanComplete"));
+    }
+
     protected T Get<T>(string field) => (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!;
     protected void Set(string field, object value) => typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_form, value);
     protected object? Call(string method, params object?[] args) => typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_form, args);
@@ -66,6 +71,17 @@ public abstract class ScannedWindow : IDisposable
 
     protected List<string> Names() => Enumerable.Range(0, _list.VirtualListSize)
         .Select(i => Row(i)).Select(r => NativeMethods.GetFfiString(r.NamePtr, r.NameLen)).ToList();
+
+    protected List<string> Filter(string text)
+    {
+        Get<ToolStripTextBox>("_filterBox").Text = text;      // its timer applies the filter
+        for (var until = DateTime.Now.AddSeconds(5); Get<object?>("_filterTimer") != null && DateTime.Now < until;)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        return Names();
+    }
 
     protected int Select(string name)
     {
