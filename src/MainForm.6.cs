@@ -270,6 +270,8 @@ public partial class MainForm : Form
 
         SetColumnSortIcon(-1, true);
 
+        RebuildFilteredMap();   // the open folder's tree while scoped, and the usage scale of the rows shown
+        if (rowIdx >= 0) rowIdx = ToDisplayIndex((uint)rowIdx);
         int visibleCount = GetVisibleRowCount();
         _listView.BeginUpdate();
         _listView.VirtualListSize = visibleCount;

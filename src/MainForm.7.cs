@@ -863,7 +863,8 @@ public partial class MainForm : Form
 
             _listView.SelectedIndices.Clear();
             _listView.VirtualListSize = 0;
-            int restored = (int)NativeMethods.scanner_get_row_count(_scanHandle);
+            RebuildFilteredMap();   // the open folder's tree while scoped, and the usage scale of the rows shown
+            int restored = GetVisibleRowCount();
             _listView.VirtualMode = false;
             _listView.Items.Clear();
             _listView.VirtualMode = true;

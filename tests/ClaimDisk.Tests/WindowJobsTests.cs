@@ -48,6 +48,27 @@ public sealed class WindowJobsTests : ScannedWindow
     }
 
     [Fact]
+    public void ClearingAFilterOrLocateInTreeInAFolderOpenedFromTheIndexShowsThatFolderScaledOnItsRows()
+    {
+        Scan(_dir);                                             // "root" is now a folder of the loaded tree
+        Assert.True((bool)Call("TryEnterScope", Path.Combine(_dir, "root"))!);
+        var tree = new[] { "root", "big.bin", "sub", "small.txt" };
+        Assert.Equal(tree, Names());
+
+        Assert.Equal(new[] { "small.txt" }, Filter("small.txt"));
+        Assert.Equal(Row(0).Size, (ulong)Call("GetUsageScaleMax")!);
+        Assert.Equal(tree, Filter(""));
+        Assert.Equal(Row(1).Size, (ulong)Call("GetUsageScaleMax")!);   // big.bin, the biggest row shown
+
+        Filter("small.txt");
+        Set("_contextRowIndex", 0);
+        Call("OnContextLocateInTree", null, EventArgs.Empty);   // the row menu's Locate in Tree
+        Assert.Equal(tree, Names());
+        Assert.Equal(3, _list.SelectedIndices[0]);
+        Assert.Equal(Row(1).Size, (ulong)Call("GetUsageScaleMax")!);
+    }
+
+    [Fact]
     public void RescanReplacesTheScanAndStopKeepsWhatWasFound()
     {
         Call("OnScanClick", Get<Button>("_scanButton"), EventArgs.Empty);     // the Re-scan button
