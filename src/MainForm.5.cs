@@ -567,7 +567,12 @@ namespace DiskClaimerExplorer
                 used += _filterBox.Margin.Horizontal;   // the Filter label is counted among the items above
                 int free = _toolStrip.ClientSize.Width - used - 12;   // a little padding at the window edge
                 int width = Math.Max(380, Math.Min(free, 560));       // wide enough to read a typed path comfortably
-                if (_filterBox.Width != width) _filterBox.Width = width;
+                if (_filterBox.Width != width)
+                {
+                    _filterBox.Width = width;
+                    // Mono 6.8 doesn't move the items after the box otherwise, and drops a layout asked during one
+                    _toolStrip.BeginInvoke(new Action(_toolStrip.PerformLayout));
+                }
             }
             catch { }   // a fitting hiccup must never disturb the scan
             finally { _fittingFilterBox = false; }
