@@ -415,6 +415,7 @@ namespace DiskClaimerExplorer
             // nothing if no scope was active.
             if (path.Equals(root, StringComparison.OrdinalIgnoreCase))
             {
+                HideSwitchOverlay();
                 ExitScope();
                 return true;
             }

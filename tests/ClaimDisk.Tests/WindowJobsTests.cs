@@ -69,6 +69,17 @@ public sealed class WindowJobsTests : ScannedWindow
     }
 
     [Fact]
+    public void PickingOrBrowsingToTheScanRootFromAFolderOpenedFromTheIndexShowsTheWholeTreeWithNoOverlay()
+    {
+        _form.Show();                                           // the overlay is visible only in a shown window
+        Scan(_dir);
+        Assert.True((bool)Call("TryEnterScope", Path.Combine(_dir, "root"))!);
+        Call("ScanTypedPath", _dir);                            // File ▸ Browse to the scan root
+        Assert.False(Get<Panel>("_switchOverlay").Visible);
+        Assert.Equal(new[] { Path.GetFileName(_dir), "root", "big.bin", "sub", "small.txt" }, Names());
+    }
+
+    [Fact]
     public void RescanReplacesTheScanAndStopKeepsWhatWasFound()
     {
         Call("OnScanClick", Get<Button>("_scanButton"), EventArgs.Empty);     // the Re-scan button
