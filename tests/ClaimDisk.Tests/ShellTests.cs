@@ -49,6 +49,11 @@ public abstract class ScannedWindow : IDisposable
     protected void Scan(string folder)
     {
         Call("StartDirectoryScan", folder, "");
+        WaitForScan();
+    }
+
+    protected void WaitForScan()
+    {
         for (var until = DateTime.Now.AddSeconds(20); !Get<bool>("_scanComplete") && DateTime.Now < until;)
         {
             Application.DoEvents();

@@ -84,11 +84,7 @@ public sealed class WindowJobsTests : ScannedWindow
     {
         Call("OnScanClick", Get<Button>("_scanButton"), EventArgs.Empty);     // the Re-scan button
         Assert.False(Get<bool>("_scanComplete"));
-        for (var until = DateTime.Now.AddSeconds(20); !Get<bool>("_scanComplete") && DateTime.Now < until;)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        WaitForScan();
         Assert.StartsWith("Scan complete", Status);
         Assert.Equal(new[] { "root", "big.bin", "sub", "small.txt" }, Names());
 
