@@ -317,7 +317,8 @@ namespace DiskClaimerExplorer
             if (_isDirectoryScan && !string.IsNullOrEmpty(_directoryScanPath))
             {
                 string root = StripNtPrefix(_directoryScanPath).TrimEnd(Sep);
-                if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                if (!target.Equals(root, StringComparison.OrdinalIgnoreCase) &&
+                    !target.StartsWith(root + Sep, StringComparison.OrdinalIgnoreCase))
                     return -1;
                 int bs = root.LastIndexOf(Sep);
                 string nameOnly = bs >= 0 ? root.Substring(bs + 1) : root;

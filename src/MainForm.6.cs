@@ -497,6 +497,7 @@ public partial class MainForm : Form
                 e.Graphics.SetClip(nameBounds);
                 DrawNameCell(e.Graphics, nameBounds, row, textBrush, sf, e.ItemIndex);
                 e.Graphics.Clip = oldClip;
+                oldClip.Dispose();
                 return;
 
             case 1: // Size
@@ -736,7 +737,7 @@ public partial class MainForm : Form
             if (barW > 1)
             {
                 using var barClip = RoundedRect(x, y, maxW, h, radius);
-                var oldClip = g.Clip;
+                using var oldClip = g.Clip;
                 g.SetClip(barClip, System.Drawing.Drawing2D.CombineMode.Intersect);
                 var col = SizeToColor((float)(fraction * 100));
                 var colLight = ControlPaint.Light(col, 0.3f);

@@ -24,6 +24,7 @@ public partial class MainForm
 			for (int i = 4; i <= 9; i++)
 				_contextMenu.Items[i].Visible = true;
 			_contextMenu.Items[4].Text = _contextIsDirectory ? "Copy Folder" : "Copy File";
+			_contextMenu.Items[5].Text = _contextIsDirectory ? "Cut Folder" : "Cut File";
 			_contextMenu.Items[10].Visible = true;
 			_contextMenu.Items[13].Visible = true;
 			_contextMenu.Items[14].Visible = true;
@@ -217,7 +218,7 @@ public partial class MainForm
 		EnsurePathsLoaded();
 
 		var paths = new StringCollection();
-		if (_listView.SelectedIndices.Count > 1)
+		if (!_contextTargetsBreadcrumb && _listView.SelectedIndices.Count > 1)
 		{
 			foreach (int idx in _listView.SelectedIndices)
 			{
@@ -259,7 +260,7 @@ public partial class MainForm
 		EnsurePathsLoaded();
 
 		var validPaths = new List<string>();
-		if (_listView.SelectedIndices.Count > 1)
+		if (!_contextTargetsBreadcrumb && _listView.SelectedIndices.Count > 1)
 		{
 			foreach (int idx in _listView.SelectedIndices)
 			{

@@ -525,12 +525,14 @@ namespace DiskClaimerExplorer
             }
 
             // A pattern with no '*'/'?' is a prefix: it matches that exact
-            // folder/file and every item beneath it. Wildcards without a trailing '*' stay
-            // end-anchored, so a bare file-name filter can't scoop up the folder's contents.
+            // folder/file and every item beneath it, and a relative one does so under any folder.
+            // Wildcards without a trailing '*' stay end-anchored, so a bare file-name filter
+            // can't scoop up the folder's contents.
             bool isFolderPrefix = pathFilter && !_wildcardFilter!.Contains('*') && !_wildcardFilter.Contains('?');
             string prefixNorm = isFolderPrefix
                 ? _wildcardFilter!.Replace(OtherSep, Sep).TrimEnd(Sep)
                 : "";
+            bool relativePrefix = isFolderPrefix && !Path.IsPathRooted(prefixNorm);
             var wildcardRegex = hasWildcard && !isFolderPrefix
                 ? (pathFilter ? WildcardToPathRegex(_wildcardFilter!) : WildcardToRegex(_wildcardFilter!))
                 : null;
@@ -580,8 +582,11 @@ namespace DiskClaimerExplorer
                         }
                         if (string.IsNullOrEmpty(samplePath) && !string.IsNullOrEmpty(full)) samplePath = full;
                         if (string.IsNullOrEmpty(full)) continue;
-                        if (!full.Equals(prefixNorm, StringComparison.OrdinalIgnoreCase) &&
-                            !full.StartsWith(prefixNorm + Sep, StringComparison.OrdinalIgnoreCase))
+                        if (relativePrefix
+                            ? !full.EndsWith(Sep + prefixNorm, StringComparison.OrdinalIgnoreCase) &&
+                              full.IndexOf(Sep + prefixNorm + Sep, StringComparison.OrdinalIgnoreCase) < 0
+                            : !full.Equals(prefixNorm, StringComparison.OrdinalIgnoreCase) &&
+                              !full.StartsWith(prefixNorm + Sep, StringComparison.OrdinalIgnoreCase))
                             continue;
                         pathMatches++;
                     }

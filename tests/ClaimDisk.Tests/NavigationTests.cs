@@ -45,6 +45,20 @@ public sealed class NavigationTests : ScannedWindow
 
         Call("CopyBreadcrumbPath");                             // the copy button
         Assert.Equal("Path copied to clipboard: " + _root, Status);
+
+        // A right-click on a segment opens the row menu for that folder, whatever rows are selected.
+        Click("sub");
+        _list.SelectedIndices.Add(Names().IndexOf("big.bin"));
+        _form.Show();
+        Get<Control>("_breadcrumbPanel").Refresh();             // its paint lays the segments out
+        var menu = Get<ContextMenuStrip>("_contextMenu");
+        foreach (var (item, status) in new[] { (4, "Copied to clipboard: sub"), (5, "Cut to clipboard: sub — paste in Explorer to move") })
+        {
+            Call("OnBreadcrumbMouseClick", null, new MouseEventArgs(MouseButtons.Right, 1, Segments()[^1].Left + 2, 5, 0));
+            menu.Items[item].PerformClick();
+            menu.Close();
+            Assert.Equal(status, Status);
+        }
     }
 
     [Fact]
@@ -77,6 +91,7 @@ public sealed class NavigationTests : ScannedWindow
         Assert.Equal(new[] { "inner.txt" }, Filter(@"sub\*.txt"));
         Assert.Equal(new[] { "inner.txt" }, Filter("sub/*.txt"));
         Assert.Equal(new[] { "inner.txt", "sub" }, Filter(_sub).OrderBy(n => n));
+        Assert.Equal(new[] { "inner.txt", "sub" }, Filter(Path.Combine("root", "sub")).OrderBy(n => n));
         // A rooted pattern starts at the root, as one with a drive does.
         Assert.Empty(Filter(Path.DirectorySeparatorChar + Path.Combine("sub", "*.txt")));
     }
