@@ -163,10 +163,10 @@ public partial class MainForm
 		ShellNavigation.OpenFolder(StripNtPrefix(_contextPath).TrimEnd('\\'));
 	}
 
-	private void SafeClipboard(Action op)
+	private bool SafeClipboard(Action op)
 	{
-		try { op(); }
-		catch (ExternalException) { }
+		try { op(); return true; }
+		catch (ExternalException) { return false; }
 	}
 
 	private void OnContextCopyName(object? sender, EventArgs e)
@@ -247,8 +247,9 @@ public partial class MainForm
 
 		if (paths.Count > 0)
 		{
-			SafeClipboard(() => Clipboard.SetFileDropList(paths));
-			_statusLabel.Text = paths.Count == 1
+			_statusLabel.Text = !SafeClipboard(() => Clipboard.SetFileDropList(paths))
+				? "The clipboard is in use by another program — nothing was copied"
+				: paths.Count == 1
 				? $"Copied to clipboard: {System.IO.Path.GetFileName(paths[0])}"
 				: $"Copied {paths.Count} items to clipboard";
 		}
@@ -299,9 +300,9 @@ public partial class MainForm
 		var moveEffect = new System.IO.MemoryStream(new byte[] { 0x02, 0, 0, 0 });
 		data.SetData("Preferred DropEffect", moveEffect);
 
-		SafeClipboard(() => Clipboard.SetDataObject(data, true));
-
-		_statusLabel.Text = validPaths.Count == 1
+		_statusLabel.Text = !SafeClipboard(() => Clipboard.SetDataObject(data, true))
+			? "The clipboard is in use by another program — nothing was cut"
+			: validPaths.Count == 1
 			? $"Cut to clipboard: {System.IO.Path.GetFileName(validPaths[0])} — paste in Explorer to move"
 			: $"Cut {validPaths.Count} items to clipboard — paste in Explorer to move";
 	}
@@ -357,6 +358,7 @@ public partial class MainForm
 		foreach (var n in names) sb.AppendLine(n);
 		if (totalItems > 20) sb.AppendLine($"... and {NativeMethods.FormatNumber((ulong)(totalItems - 20))} more");
 
+		using var textFont = new Font("Segoe UI", 9f);
 		using var form = new Form
 		{
 			Text = "Properties — " + NativeMethods.FormatNumber((ulong)totalItems) + " items",
@@ -375,7 +377,7 @@ public partial class MainForm
 			ScrollBars = ScrollBars.Vertical,
 			Location = new Point(12, 12),
 			Size = new Size(376, 280),
-			Font = new Font("Segoe UI", 9f),
+			Font = textFont,
 			BorderStyle = BorderStyle.None,
 			BackColor = form.BackColor
 		};
@@ -395,6 +397,7 @@ public partial class MainForm
 
 	private bool ConfirmYesNo(string title, string message)
 	{
+		using var warningImage = System.Drawing.SystemIcons.Warning.ToBitmap();
 		using var form = new Form
 		{
 			Text = title,
@@ -407,7 +410,7 @@ public partial class MainForm
 
 		var iconBox = new PictureBox
 		{
-			Image = System.Drawing.SystemIcons.Warning.ToBitmap(),
+			Image = warningImage,
 			SizeMode = PictureBoxSizeMode.AutoSize,
 			Location = new System.Drawing.Point(16, 16)
 		};

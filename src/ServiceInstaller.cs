@@ -100,7 +100,8 @@ public static class ServiceInstaller
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            Process.Start(grant)?.WaitForExit(30000);
+            using var icacls = Process.Start(grant);
+            icacls?.WaitForExit(30000);
         }
         catch { /* not a reason to fail install */ }
         try { if (!File.Exists(ServiceStore.ConfigPath)) ServiceStore.SaveConfig(ServiceStore.DefaultConfig()); }
