@@ -255,9 +255,9 @@ namespace DiskClaimerExplorer
             if (Math.Abs(zoom - _zoom) < 0.01f) return;
             _zoom = zoom;
 
-            // The base size is 9 pt scaled by the zoom, so 1.3 gives 11.7 pt.
             // The font replaced is disposed unless it is the one inherited from the parent.
             var oldFont = _listView.Font;
+            // The base size is 9 pt scaled by the zoom, so 1.3 gives 11.7 pt.
             _listView.Font = new Font("Segoe UI", 9f * _zoom);
             if (oldFont != _listView.Parent?.Font) oldFont.Dispose();
             // Cleared so the width passes that follow treat the columns as not sized by the user.
