@@ -505,7 +505,7 @@ public partial class MainForm
 		_renameIsDir = ffiRow.IsDirectory != 0;
 
 		var itemRect = _listView.GetItemRect(row, ItemBoundsPortion.Entire);
-		int nameColWidth = _listView.Columns[0].Width;
+		int nameColWidth = _listView.Columns[ColName].Width;
 		int indentNative = DisplayDepth(ffiRow.Depth) * 18;
 		int iconLeft = 4 + indentNative;
 		int nameLeft = iconLeft + 18 + 20;

@@ -655,27 +655,27 @@ public partial class MainForm : Form
         {
             // After a manual resize, the only change is giving a hidden-then-shown Paths column
             // (width 0) 22 percent of the client width.
-            if (_pathsVisible && _listView.Columns[6].Width == 0)
-                _listView.Columns[6].Width = (int)(_listView.ClientSize.Width * 0.22);
+            if (_pathsVisible && _listView.Columns[ColPath].Width == 0)
+                _listView.Columns[ColPath].Width = (int)(_listView.ClientSize.Width * 0.22);
             return;
         }
 
         // Each width is a share of the client width. At 1000 px with Paths shown: size 80, percent
-        // 50, paths 280, type 100, date 80, depth 120, making 710.
+        // 50, paths 280, date 100, type 80, usage 120, making 710.
         int totalWidth = _listView.ClientSize.Width;
 
         // Proportional column widths
         int sizeWidth = (int)(totalWidth * 0.08);
         int pctWidth = (int)(totalWidth * 0.05);
         int pathsWidth = _pathsVisible ? (int)(totalWidth * 0.28) : 0;
-        int typeWidth = (int)(totalWidth * 0.10);
-        int dateWidth = (int)(totalWidth * 0.08);
-        int depthWidth = (int)(totalWidth * 0.12);
+        int dateWidth = (int)(totalWidth * 0.10);
+        int typeWidth = (int)(totalWidth * 0.08);
+        int usageWidth = (int)(totalWidth * 0.12);
 
-        int fixedWidth = sizeWidth + pctWidth + pathsWidth + typeWidth + dateWidth + depthWidth;
+        int fixedWidth = sizeWidth + pctWidth + pathsWidth + dateWidth + typeWidth + usageWidth;
 
         // Name column: use proportional default only - don't auto-grow to fit (causes ellipsis)
-        int nameWidth = _listView.Columns[0].Width;
+        int nameWidth = _listView.Columns[ColName].Width;
         // After a scan, a name width of at least 100 is kept; otherwise 20 percent is used (200 at
         // 1000 px).
         if (!_scanComplete || nameWidth < 100)
@@ -686,15 +686,13 @@ public partial class MainForm : Form
         // caps it at 280.
         if (nameWidth > maxName) nameWidth = maxName;
 
-        _listView.Columns[0].Width = nameWidth;
-        _listView.Columns[1].Width = sizeWidth;
-        _listView.Columns[3].Width = pctWidth;
-        _listView.Columns[6].Width = _pathsVisible ? pathsWidth : 0;
-        _listView.Columns[4].Width = typeWidth;
-        _listView.Columns[5].Width = dateWidth;
-        // Widths go to columns by index as written here, so Columns[2] takes depthWidth,
-        // Columns[4] typeWidth and Columns[5] dateWidth.
-        _listView.Columns[2].Width = depthWidth;
+        _listView.Columns[ColName].Width = nameWidth;
+        _listView.Columns[ColSize].Width = sizeWidth;
+        _listView.Columns[ColPercent].Width = pctWidth;
+        _listView.Columns[ColPath].Width = _pathsVisible ? pathsWidth : 0;
+        _listView.Columns[ColDate].Width = dateWidth;
+        _listView.Columns[ColType].Width = typeWidth;
+        _listView.Columns[ColUsage].Width = usageWidth;
     }
 
     private void OnColumnDividerDoubleClick(int col)
@@ -710,15 +708,15 @@ public partial class MainForm : Form
         if (_scanHandle == IntPtr.Zero || col < 0 || col >= _listView.Columns.Count) return;
 
         // Name uses AutoFitNameColumn (account for indent).
-        if (col == 0)
+        if (col == ColName)
         {
             // The name column needs indent-aware measuring, so it goes to AutoFitNameColumn.
             AutoFitNameColumn();
             return;
         }
 
-        // Column 2 keeps its current width
-        if (col == 2)
+        // The usage column keeps its current width
+        if (col == ColUsage)
             return;
 
         int firstVisible = 0;
@@ -741,19 +739,19 @@ public partial class MainForm : Form
                 continue;
 
             string text = "";
-            // Column 3 is measured with a fixed sample string rather than row values, so every row
+            // The percent column is measured with a fixed sample string rather than row values, so every row
             // gives the same width.
-            if (col == 1) text = NativeMethods.FormatSize(row.Size);
-            else if (col == 3) text = "100.00%";
-            else if (col == 4) text = row.ModifiedTime > 0 && row.ModifiedTime <= 2650467743999999999
+            if (col == ColSize) text = NativeMethods.FormatSize(row.Size);
+            else if (col == ColPercent) text = "100.00%";
+            else if (col == ColDate) text = row.ModifiedTime > 0 && row.ModifiedTime <= 2650467743999999999
                 ? DateTime.FromFileTime(row.ModifiedTime).ToString("yyyy-MM-dd  HH:mm") : "";
-            else if (col == 5)
+            else if (col == ColType)
             {
                 if (!_renamedNames.TryGetValue(row.MftIndex, out var rn))
                     rn = NativeMethods.GetFfiString(row.NamePtr, row.NameLen);
                 text = GetExtensionLabel(rn, row.IsDirectory != 0);
             }
-            else if (col == 6) text = StripNtPrefix(NativeMethods.GetFfiString(row.FullPathPtr, row.FullPathLen)).TrimEnd('\\');
+            else if (col == ColPath) text = StripNtPrefix(NativeMethods.GetFfiString(row.FullPathPtr, row.FullPathLen)).TrimEnd('\\');
 
             if (!string.IsNullOrEmpty(text))
             {
@@ -807,7 +805,7 @@ public partial class MainForm : Form
             fixedWidth += (int)(totalWidth * 0.28);
         int available = totalWidth - fixedWidth - 10;
         // The column is set to the smaller value, so this can shrink it as well as grow it.
-        _listView.Columns[0].Width = Math.Min(maxWidth, available);
+        _listView.Columns[ColName].Width = Math.Min(maxWidth, available);
     }
     // Returns true when the rendered text for 'name' at the column-0 indent would
     // be cut off (GDI+ would append "..."). Mirrors DrawName's layout so a detector
@@ -821,7 +819,7 @@ public partial class MainForm : Form
         int specialIndent = IsSearchView ? 0 : DisplayDepth(depth) * 18;
         // Text region = column width - icon column (4 left margin + 18 icon + 20 indent)
         //                - trailing padding.
-        int textAreaWidth = _listView.Columns[0].Width - (4 + specialIndent + 18 + 20) - 4;
+        int textAreaWidth = _listView.Columns[ColName].Width - (4 + specialIndent + 18 + 20) - 4;
         // With no text area left, any non-empty name counts as cut off.
         if (textAreaWidth <= 0) return true;
 
@@ -879,11 +877,11 @@ public partial class MainForm : Form
         // fixed shares.
         int othersWidth = 0;
         foreach (ColumnHeader c in _listView.Columns)
-            if (c.Index != 0) othersWidth += c.Width;
+            if (c.Index != ColName) othersWidth += c.Width;
         int available = _listView.ClientSize.Width - othersWidth - 4;
         int needed = Math.Min(maxRequired, available);
         // Only grows the column; a wider column than needed stays as it is.
-        if (needed > _listView.Columns[0].Width)
-            _listView.Columns[0].Width = needed;
+        if (needed > _listView.Columns[ColName].Width)
+            _listView.Columns[ColName].Width = needed;
     }
 }

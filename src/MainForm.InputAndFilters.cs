@@ -727,7 +727,7 @@ public partial class MainForm : Form
             {
                 if (!_userPickedSort)
                 {
-                    _sortColumn = 1;  // default: size descending
+                    _sortColumn = ColSize;  // default: size descending
                     _sortAscending = false;
                 }
                 _searchSortApplied = true;
@@ -882,7 +882,7 @@ public partial class MainForm : Form
         {
             if (!_userPickedSort)
             {
-                _sortColumn = 1;  // default: size descending
+                _sortColumn = ColSize;  // default: size descending
                 _sortAscending = false;
             }
             _searchSortApplied = true;
@@ -908,7 +908,7 @@ public partial class MainForm : Form
         }
 
         int nameMax = lvw - fixedW - 10;
-        _listView.Columns[0].Width = Math.Min(nameW, nameMax);
+        _listView.Columns[ColName].Width = Math.Min(nameW, nameMax);
 
         _listView.VirtualMode = false;
         _listView.Items.Clear();

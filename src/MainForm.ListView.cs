@@ -166,7 +166,7 @@ public partial class MainForm : Form
                 SyncDllFilter();
 
                 // Always sort descending by size on first display
-                _sortColumn = 1; // Size
+                _sortColumn = ColSize;
                 _sortAscending = false;
                 RebuildFilteredMap();
 
@@ -490,8 +490,8 @@ public partial class MainForm : Form
 
         switch (e.ColumnIndex)
         {
-            case 0: // Name
-                int nameWidth = _listView.Columns[0].Width;
+            case ColName:
+                int nameWidth = _listView.Columns[ColName].Width;
                 var nameBounds = new Rectangle(b.X, b.Y, nameWidth, b.Height);
                 var oldClip = e.Graphics.Clip;
                 e.Graphics.SetClip(nameBounds);
@@ -500,14 +500,14 @@ public partial class MainForm : Form
                 oldClip.Dispose();
                 return;
 
-            case 1: // Size
+            case ColSize:
                 sf.Alignment = StringAlignment.Far;
                 string sizeStr = NativeMethods.FormatSize(row.Size);
                 var sizeRect = new RectangleF(b.X, b.Y, b.Width - 6, b.Height);
                 e.Graphics.DrawString(sizeStr, _listView.Font, textBrush, sizeRect, sf);
                 break;
 
-            case 3: // % of Parent
+            case ColPercent:
                 sf.Alignment = StringAlignment.Far;
                 double pct = row.ParentSize > 0 ? (double)row.Size / (double)row.ParentSize * 100.0 : 0.0;
                 string pctStr;
@@ -520,7 +520,7 @@ public partial class MainForm : Form
                 e.Graphics.DrawString(pctStr, _listView.Font, textBrush, pctRect, sf);
                 break;
 
-            case 6: // Path
+            case ColPath:
                 string fullPath = StripNtPrefix(NativeMethods.GetFfiString(row.FullPathPtr, row.FullPathLen));
                 string parentPath = Path.GetDirectoryName(fullPath.TrimEnd('\\'));
                 if (!string.IsNullOrEmpty(parentPath))
@@ -533,7 +533,7 @@ public partial class MainForm : Form
                 }
                 break;
 
-            case 4: // Modified
+            case ColDate:
                 if (row.ModifiedTime > 0 && row.ModifiedTime <= 2650467743999999999L)
                 {
                     var dt = DateTime.FromFileTime(row.ModifiedTime);
@@ -545,7 +545,7 @@ public partial class MainForm : Form
                 }
                 break;
 
-            case 5: // Type (extension)
+            case ColType:
                 {
                     string nameExt = _renamedNames.TryGetValue(row.MftIndex, out var renExt) ? renExt : NativeMethods.GetFfiString(row.NamePtr, row.NameLen);
                     string extStr = GetExtensionLabel(nameExt, row.IsDirectory != 0);
@@ -555,7 +555,7 @@ public partial class MainForm : Form
                 }
                 break;
 
-            case 2: // Usage bar
+            case ColUsage:
                 DrawUsageBar(e.Graphics, b, row);
                 break;
         }

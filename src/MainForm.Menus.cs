@@ -124,7 +124,7 @@ public partial class MainForm : Form
             CollapseAllBelowRoot();                             // collapse every expanded folder, keep the root
 
             // Back to the default sort rules: by size, biggest first (the load default).
-            _sortColumn = 1;
+            _sortColumn = ColSize;
             _sortAscending = false;
             _userPickedSort = false;
             _searchSortApplied = false;
@@ -712,7 +712,7 @@ public partial class MainForm : Form
         UpdateDiskInfo();
         SyncDllFilter();
 
-        _sortColumn = 1;
+        _sortColumn = ColSize;
         _sortAscending = false;
         RebuildFilteredMap();
         _listView.VirtualListSize = GetVisibleRowCount();

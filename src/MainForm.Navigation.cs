@@ -755,18 +755,18 @@ namespace DiskClaimerExplorer
         {
             switch (_sortColumn)
             {
-                case 0:
+                case ColName:
                     string rna = _renamedNames.TryGetValue(ra.MftIndex, out var renA) ? renA : NativeMethods.GetFfiString(ra.NamePtr, ra.NameLen);
                     string rnb = _renamedNames.TryGetValue(rb.MftIndex, out var renB) ? renB : NativeMethods.GetFfiString(rb.NamePtr, rb.NameLen);
                     return string.Compare(rna, rnb, StringComparison.OrdinalIgnoreCase);
-                case 1:
-                case 2:
-                case 3:
+                case ColSize:
+                case ColUsage:
+                case ColPercent:
                 {
                     // All three key on the row's size.
                     return ra.Size.CompareTo(rb.Size);
                 }
-                case 6:
+                case ColPath:
                 {
                     var fullA = StripNtPrefix(NativeMethods.GetFfiString(ra.FullPathPtr, ra.FullPathLen));
                     var fullB = StripNtPrefix(NativeMethods.GetFfiString(rb.FullPathPtr, rb.FullPathLen));
@@ -777,9 +777,9 @@ namespace DiskClaimerExplorer
                         fullB = Path.Combine(Path.GetDirectoryName(fullB) ?? "", renPB);
                     return string.Compare(fullA, fullB, StringComparison.OrdinalIgnoreCase);
                 }
-                case 4:
+                case ColDate:
                     return ra.ModifiedTime.CompareTo(rb.ModifiedTime);
-                case 5:
+                case ColType:
                 {
                     string na, nb;
                     na = _renamedNames.TryGetValue(ra.MftIndex, out var n1) ? n1 : NativeMethods.GetFfiString(ra.NamePtr, ra.NameLen);

@@ -328,7 +328,7 @@ namespace DiskClaimerExplorer
             else
             {
                 _filteredRowMap = null;
-                _sortColumn = 1;
+                _sortColumn = ColSize;
                 _sortAscending = false;
             }
             SetColumnSortIcon(_sortColumn, _sortAscending);

@@ -462,7 +462,7 @@ namespace DiskClaimerExplorer
                 _scopeSize = folder.Size;
 
                 // Like Explorer, a drilled-in folder shows biggest first.
-                _sortColumn = 1;
+                _sortColumn = ColSize;
                 _sortAscending = false;
                 _userPickedSort = false;
                 _searchSortApplied = false;
