@@ -79,7 +79,7 @@ public static class IndexerService
         protected override void OnShutdown() => OnStop();
     }
 
-    // ---- Network credentials (S5): mpr.dll
+    // ---- Network credentials: mpr.dll
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct NetResource
@@ -182,7 +182,7 @@ public static class IndexerService
             }
         }
 
-        // ---- Configuration (S4)
+        // ---- Configuration
 
         private void ReloadConfigIfChanged()
         {
@@ -250,7 +250,7 @@ public static class IndexerService
             return TimeSpan.FromMinutes(Math.Max(1, minutes));
         }
 
-        // ---- Requests (S2)
+        // ---- Requests
 
         private void ServeRequests()
         {
@@ -297,7 +297,7 @@ public static class IndexerService
             try { File.Delete(file); } catch { }
         }
 
-        // ---- Watching (S1, S3)
+        // ---- Watching
 
         /// <summary>At start, a snapshot on disk stands for the last scan.</summary>
         private void LoadSnapshot(Watch w)
@@ -390,7 +390,7 @@ public static class IndexerService
                 int poll;
                 bool canceled = false;
                 var published = DateTime.MinValue;
-                while ((poll = NativeMethods.scanner_poll(h)) == 1)
+                while ((poll = NativeMethods.scanner_poll(h)) == Native.Scanner.Running)
                 {
                     if (_stopping && !canceled) { NativeMethods.scanner_cancel(h); canceled = true; }
                     if (DateTime.UtcNow - published > TimeSpan.FromMilliseconds(500))
@@ -405,7 +405,7 @@ public static class IndexerService
                     }
                     Thread.Sleep(100);
                 }
-                if (poll != 2)
+                if (poll != Native.Scanner.Finished)
                 {
                     var error = NativeMethods.GetErrorText(h);
                     NativeMethods.scanner_free(h);
