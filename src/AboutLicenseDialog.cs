@@ -383,12 +383,12 @@ internal sealed class AboutLicenseDialog : Form
         else
         {
             var verifiedUntil = LicenseManager.EffectiveRevalidateByUtc;
-            var omitted = verifiedUntil == DateTime.MaxValue
+            var verifiedUntilLine = verifiedUntil == DateTime.MaxValue
                 ? ""
                 : "\nVerified until " + verifiedUntil.ToLocalTime().ToString("yyyy-MM-dd");
             SetCard(GoodBack, GoodEdge, GoodText,
                 "Licensed to " + info.Company,
-                info.SeatsLabel + "\nKey ends in " + info.KeyTail + omitted);
+                info.SeatsLabel + "\nKey ends in " + info.KeyTail + verifiedUntilLine);
             _activateButton.Text = "Activate";
         }
 

@@ -187,9 +187,9 @@ public static class ServiceInstaller
             var settle = Stopwatch.StartNew();
             while (settle.ElapsedMilliseconds < 20000)
             {
-                var now = ServiceStore.GetServiceState();
-                if (now == want) { error = 0; return ControlOutcome.Ok; }
-                if (now != ServiceState.StartPending && now != ServiceState.StopPending) break;
+                var state = ServiceStore.GetServiceState();
+                if (state == want) { error = 0; return ControlOutcome.Ok; }
+                if (state != ServiceState.StartPending && state != ServiceState.StopPending) break;
                 System.Threading.Thread.Sleep(500);
             }
         }

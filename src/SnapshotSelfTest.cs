@@ -66,12 +66,12 @@ public static class SnapshotSelfTest
 
             // Header inspection.
             if (NativeMethods.scanner_snapshot_info(tmp, (uint)tmp.Length,
-                out var info, out var infoEntries, out var infoSize, out var infoIsDir) != 0)
+                out var infoSavedMs, out var infoEntries, out var infoSize, out var infoIsDir) != 0)
             {
                 Log("FAIL: snapshot_info");
                 return 1;
             }
-            Log($"[selftest] info: entries={infoEntries} totalSize={infoSize} isDir={infoIsDir} savedMs={info}");
+            Log($"[selftest] info: entries={infoEntries} totalSize={infoSize} isDir={infoIsDir} savedMs={infoSavedMs}");
             if (infoIsDir != 1)
             {
                 Log("FAIL: isDirectoryScan flag wrong");
@@ -82,7 +82,7 @@ public static class SnapshotSelfTest
                 Log($"FAIL: entry count {infoEntries} != files+dirs {files + folders}");
                 return 1;
             }
-            var age = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - info;
+            var age = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - infoSavedMs;
             if (age < -5000 || age > 300000)
             {
                 Log($"FAIL: implausible savedMs (age {age} ms)");
