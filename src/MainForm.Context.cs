@@ -426,13 +426,13 @@ public partial class MainForm
 		form.Controls.AddRange(new Control[] { iconBox, label });
 
 		int labelHeight = Math.Max(label.PreferredHeight + 16, 50);
-		int minWidth = Math.Max(label.PreferredWidth + 76, 320);
-		if (minWidth > 500) minWidth = 500;
+		int formWidth = Math.Max(label.PreferredWidth + 76, 320);
+		if (formWidth > 500) formWidth = 500;
 		int totalHeight = labelHeight + 70;
 		if (totalHeight < 130) totalHeight = 130;
 		if (totalHeight > 500) totalHeight = 500;
 
-		form.ClientSize = new System.Drawing.Size(minWidth, totalHeight);
+		form.ClientSize = new System.Drawing.Size(formWidth, totalHeight);
 
 		if (label.PreferredHeight > 450)
 		{
@@ -445,7 +445,7 @@ public partial class MainForm
 				ReadOnly = true,
 				ScrollBars = ScrollBars.Vertical,
 				Location = new System.Drawing.Point(56, 16),
-				Size = new System.Drawing.Size(minWidth - 76, totalHeight - 80),
+				Size = new System.Drawing.Size(formWidth - 76, totalHeight - 80),
 				BorderStyle = BorderStyle.None,
 				BackColor = form.BackColor
 			};
@@ -506,11 +506,8 @@ public partial class MainForm
 
 		var itemRect = _listView.GetItemRect(row, ItemBoundsPortion.Entire);
 		int nameColWidth = _listView.Columns[ColName].Width;
-		int indentNative = DisplayDepth(ffiRow.Depth) * 18;
-		int iconLeft = 4 + indentNative;
+		int iconLeft = 4 + DisplayDepth(ffiRow.Depth) * 18;
 		int nameLeft = iconLeft + 18 + 20;
-		int itemTop = itemRect.Y;
-		int textLeftAligned = nameLeft;
 		int textWidth = nameColWidth - nameLeft - 4;
 		if (textWidth < 60) textWidth = 60;
 
@@ -519,7 +516,7 @@ public partial class MainForm
 			Text = oldName,
 			Font = Font,
 			BorderStyle = BorderStyle.FixedSingle,
-			Location = new Point(itemRect.X + textLeftAligned, itemTop),
+			Location = new Point(itemRect.X + nameLeft, itemRect.Y),
 			Size = new Size(textWidth, itemRect.Height),
 		};
 

@@ -45,9 +45,9 @@ public partial class MainForm : Form
         // Toggle the service entries when the menu opens (install/uninstall takes effect next open).
         fileMenu.DropDownOpening += (s, ev) =>
         {
-            bool now = ServiceStore.IsServiceInstalled();
-            _serviceSettingsItem.Visible = now;
-            _installServiceItem.Visible = !now;
+            bool installed = ServiceStore.IsServiceInstalled();
+            _serviceSettingsItem.Visible = installed;
+            _installServiceItem.Visible = !installed;
         };
         fileMenu.DropDownItems.Add(new ToolStripMenuItem("&Restart Application", null, OnMenuRestart) { ShortcutKeys = Keys.Control | Keys.Shift | Keys.R });
         fileMenu.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, (s, ev) => Close()) { ShortcutKeys = Keys.Alt | Keys.F4 });
@@ -492,7 +492,7 @@ public partial class MainForm : Form
         _contextMenu.Items.Add(deletePermanentItem);
         _contextMenu.Items.Add(new ToolStripSeparator());
         _contextMenu.Items.Add("Properties", null, OnContextProperties);
-        ((ToolStripDropDown)_contextMenu).Opening += OnContextMenuOpening;
+        _contextMenu.Opening += OnContextMenuOpening;
         _listView.ContextMenuStrip = _contextMenu;
 
         _pollTimer = new System.Windows.Forms.Timer { Interval = 100, Enabled = false };

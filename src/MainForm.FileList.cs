@@ -440,8 +440,7 @@ public partial class MainForm : Form
             // The total is only as exact as the sizes gathered above; breadcrumb targets add 0.
             foreach (var item in itemsToDelete)
             {
-                ulong size = item.size;
-                selectedTotalBytes += size;
+                selectedTotalBytes += item.size;
             }
 
             var message = itemsToDelete.Count == 1
@@ -777,10 +776,9 @@ public partial class MainForm : Form
         int maxWidth = 150;
         int firstVisible = 0;
         try { firstVisible = _listView.TopItem?.Index ?? 0; } catch { }
-        // This value is the number of rows that fit, not a height; five more rows are added as
-        // margin.
-        int rowHeight = _listView.ClientSize.Height / (_listView.Font.Height + 4);
-        int last = Math.Min(firstVisible + rowHeight + 5, _listView.VirtualListSize);
+        // Five more rows than fit are added as margin.
+        int visibleRows = _listView.ClientSize.Height / (_listView.Font.Height + 4);
+        int last = Math.Min(firstVisible + visibleRows + 5, _listView.VirtualListSize);
 
         using var g = _listView.CreateGraphics();
         for (int i = firstVisible; i < last; i++)
@@ -808,7 +806,7 @@ public partial class MainForm : Form
         _listView.Columns[ColName].Width = Math.Min(maxWidth, available);
     }
     // Returns true when the rendered text for 'name' at the column-0 indent would
-    // be cut off (GDI+ would append "..."). Mirrors DrawName's layout so a detector
+    // be cut off (GDI+ would append "..."). Mirrors DrawNameCell's layout so a detector
     // run vs paint run can't diverge.
     private bool IsNameTruncated(string name, uint depth)
     {
@@ -816,10 +814,10 @@ public partial class MainForm : Form
         if (string.IsNullOrEmpty(name)) return false;
 
         // Search results get no depth indent, so every name there starts at the same position.
-        int specialIndent = IsSearchView ? 0 : DisplayDepth(depth) * 18;
+        int depthIndent = IsSearchView ? 0 : DisplayDepth(depth) * 18;
         // Text region = column width - icon column (4 left margin + 18 icon + 20 indent)
         //                - trailing padding.
-        int textAreaWidth = _listView.Columns[ColName].Width - (4 + specialIndent + 18 + 20) - 4;
+        int textAreaWidth = _listView.Columns[ColName].Width - (4 + depthIndent + 18 + 20) - 4;
         // With no text area left, any non-empty name counts as cut off.
         if (textAreaWidth <= 0) return true;
 
@@ -835,7 +833,7 @@ public partial class MainForm : Form
     }
 
     // Grows column 0 just enough to fit the longest visible name without "..."
-    // truncation. Uses the same indent math as DrawName (including special-folder
+    // truncation. Uses the same indent math as DrawNameCell (including the depth
     // indent) so the measurement stays in lockstep with rendering.
     private void GrowNameColumnToFit()
     {
@@ -848,8 +846,8 @@ public partial class MainForm : Form
         int last = Math.Min(firstVisible + _listView.ClientSize.Height / rowHeight + 5, _listView.VirtualListSize);
 
         bool inSearch = IsSearchView;
-        // Mirror DrawName exactly - column width is the source of truth for available text space.
-        // required = iconLeftMargin(4) + iconSlot(18) + indentFromSubItem(20) + textWidth + cellRightPad(8).
+        // Mirror DrawNameCell exactly - column width is the source of truth for available text space.
+        // required = iconLeftMargin(4) + depthIndent + iconSlot(18) + indentFromSubItem(20) + textWidth + cellRightPad(8).
         int maxRequired = 0;
         using (var g = _listView.CreateGraphics())
         {
@@ -865,10 +863,10 @@ public partial class MainForm : Form
                 // Each row gets a font matching its display depth, and it is disposed each time
                 // round the loop.
                 using var font = new Font(_listView.Font, DisplayDepth(row.Depth) == 0 ? FontStyle.Bold : FontStyle.Regular);
-                int specialIndent = inSearch ? 0 : DisplayDepth(row.Depth) * 18;
+                int depthIndent = inSearch ? 0 : DisplayDepth(row.Depth) * 18;
                 // For example, display depth 1 with a measured text width of 120.3 px needs 4 + 18
                 // + 18 + 20 + 121 + 8 = 189 px; Ceiling keeps fractional widths from being cut.
-                int required = 4 + specialIndent + 18 + 20 + (int)Math.Ceiling(g.MeasureString(name, font).Width) + 8;
+                int required = 4 + depthIndent + 18 + 20 + (int)Math.Ceiling(g.MeasureString(name, font).Width) + 8;
                 if (required > maxRequired) maxRequired = required;
             }
         }

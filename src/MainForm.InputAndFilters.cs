@@ -6,7 +6,7 @@ namespace DiskClaimerExplorer;
 
 public partial class MainForm : Form
 {
-    // ── Icon drawing helpers ───────────────────────────────────────────────
+    // ── Drawing helpers ────────────────────────────────────────────────────
 
     static GraphicsPath RoundedRect(int x, int y, int w, int h, int r)
     {
@@ -21,7 +21,7 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// Heat-bar gradient used for the size column: green, then yellow, then red.
+    /// Heat-bar gradient used for the usage bar: green, then yellow, then red.
     /// </summary>
     static Color SizeToColor(float percentage)
     {
@@ -173,16 +173,14 @@ public partial class MainForm : Form
         int count = _listView.SelectedIndices.Count;
         if (count == 0)
         {
-            int fullTotal = GetVisibleRowCount();
-            _itemCountLabel.Text = NativeMethods.FormatNumber((ulong)fullTotal) + " items";
+            _itemCountLabel.Text = NativeMethods.FormatNumber((ulong)GetVisibleRowCount()) + " items";
             return;
         }
 
         // A single selected row also drives the breadcrumb, so arrow-key navigation updates it too.
         if (count == 1 && !IsSearchView && _scanHandle != IntPtr.Zero)
         {
-            int selIdx = _listView.SelectedIndices[0];
-            if (NativeMethods.scanner_get_row(_scanHandle, ToScannerIndex(selIdx), out var row) == 0)
+            if (NativeMethods.scanner_get_row(_scanHandle, ToScannerIndex(_listView.SelectedIndices[0]), out var row) == 0)
             {
                 string rawPath = NativeMethods.GetFfiString(row.FullPathPtr, row.FullPathLen);
                 if (!string.IsNullOrEmpty(rawPath))
@@ -609,7 +607,7 @@ public partial class MainForm : Form
         }
     }
 
-    /// <summary>The trailing "(N, size)" part of a dropdown label, if any.</summary>
+    /// <summary>The trailing "(.ext, …)" extension list of a dropdown label, if any.</summary>
     static string TypeExtras(string label)
     {
         string name = TypeKey(label);
@@ -617,7 +615,7 @@ public partial class MainForm : Form
     }
 
     /// <summary>
-    /// Draws each row of the type dropdown: the semibold type name first, with the count/size
+    /// Draws each row of the type dropdown: the semibold type name first, with its extension list
     /// right-aligned in a quieter secondary color. The closed box shows a bold "Type:" label
     /// followed by the current value.
     /// </summary>
@@ -893,15 +891,15 @@ public partial class MainForm : Form
 
         int visible = GetVisibleRowCount();
 
-        // Size columns for the filtered flat view: paths column gets remaining space
+        // Fit the Name column of the filtered flat view into what the other columns' shares leave
         int lvw = _listView.ClientSize.Width;
         int nameW = (int)(lvw * 0.22);
-        int folderW = (int)(lvw * 0.08);
-        int sizeW = (int)(lvw * 0.05);
-        int claimedW = (int)(lvw * 0.10);
-        int allocW = (int)(lvw * 0.08);
-        int modW = (int)(lvw * 0.12);
-        int fixedW = folderW + sizeW + claimedW + allocW + modW;
+        int sizeW = (int)(lvw * 0.08);
+        int percentW = (int)(lvw * 0.05);
+        int dateW = (int)(lvw * 0.10);
+        int typeW = (int)(lvw * 0.08);
+        int usageW = (int)(lvw * 0.12);
+        int fixedW = sizeW + percentW + dateW + typeW + usageW;
         if (_pathsVisible)
         {
             fixedW += (int)(lvw * 0.20);

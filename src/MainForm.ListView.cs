@@ -79,8 +79,8 @@ public partial class MainForm : Form
 
         string scanningPath = NativeMethods.GetFfiString(progressPathPtr, progressPathLen);
 
-        var (pct, indeterminate, progressText) = DescribeScanPhase(phase, filesScanned, totalItems);
-        AdvanceProgressBar(pct, indeterminate);
+        var (target, animate, progressText) = DescribeScanPhase(phase, filesScanned, totalItems);
+        AdvanceProgressBar(target, animate);
         if (progressText.Length > 0)
             _progressLabel.Text = progressText;
 
@@ -90,11 +90,11 @@ public partial class MainForm : Form
         if (_listView.VirtualListSize > 0)
             HideSwitchOverlay();
         else
-            UpdateSwitchOverlay(_progressLabel.Text, pct);
+            UpdateSwitchOverlay(_progressLabel.Text, target);
 
         switch (result)
         {
-            case 1: // Running
+            case Native.Scanner.Running:
                 if (_isDirectoryScan)
                 {
                     _pathsVisible = true;
@@ -133,7 +133,7 @@ public partial class MainForm : Form
                 }
                 break;
 
-            case 2: // Finished
+            case Native.Scanner.Finished:
                 _pollTimer.Stop();
                 _scanComplete = true;
                 _progressBar.Value = 1000;
@@ -147,7 +147,7 @@ public partial class MainForm : Form
                     if (!_pathsVisible)
                     {
                         // Paths aren't included in the live scan yet; give them ~10s to land,
-                        // then fetch them anyway so the User/Kind search filters are complete.
+                        // then fetch them anyway so the Path column and path filters are complete.
                         _autoPathsTimer?.Stop();
                         _autoPathsTimer?.Dispose();
                         _autoPathsTimer = new System.Windows.Forms.Timer { Interval = 10_000 };
@@ -201,7 +201,7 @@ public partial class MainForm : Form
                 UpdateEmptyState();
                 break;
 
-            case -1: // Error (includes user cancel)
+            case Native.Scanner.Failed: // includes user cancel
                 _pollTimer.Stop();
                 ShowScanProgress(false);
                 _scanButton.Enabled = true;
@@ -351,7 +351,7 @@ public partial class MainForm : Form
     {
         if (Control.MouseButtons.HasFlag(MouseButtons.Left))
             _userResizedColumns = true;
-        _lastInteractionTicks = (DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
+        _lastInteractionMs = (DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
 
         int minWidth = 60;
         if (e.ColumnIndex == ColName && _scanHandle != IntPtr.Zero)
@@ -369,8 +369,8 @@ public partial class MainForm : Form
                     string name = _renamedNames.TryGetValue(row.MftIndex, out var ren)
                         ? ren : NativeMethods.GetFfiString(row.NamePtr, row.NameLen);
                     int indent = IsSearchView ? 0 : DisplayDepth(row.Depth) * 18;
-                    int textW = indent + 42;
-                    int fullW = (int)g.MeasureString(name, _listView.Font).Width + textW + 10;
+                    int textLeft = indent + 42;
+                    int fullW = (int)g.MeasureString(name, _listView.Font).Width + textLeft + 10;
                     if (fullW > maxNameWidth)
                         maxNameWidth = fullW;
                 }
@@ -536,8 +536,7 @@ public partial class MainForm : Form
             case ColDate:
                 if (row.ModifiedTime > 0 && row.ModifiedTime <= 2650467743999999999L)
                 {
-                    var dt = DateTime.FromFileTime(row.ModifiedTime);
-                    string modStr = dt.ToString("yyyy-MM-dd  HH:mm");
+                    string modStr = DateTime.FromFileTime(row.ModifiedTime).ToString("yyyy-MM-dd  HH:mm");
                     sf.Alignment = StringAlignment.Near;
                     var modRect = new RectangleF(b.X + 4, b.Y, b.Width - 8, b.Height);
                     using var modFont = new Font("Segoe UI", 8f * _zoom);
@@ -573,7 +572,7 @@ public partial class MainForm : Form
 
     private void DrawNameCell(Graphics g, Rectangle bounds, FfiRow row, Brush textBrush, StringFormat sf, int itemIndex)
     {
-        string name1 = _renamedNames.TryGetValue(row.MftIndex, out var ren1) ? ren1 : NativeMethods.GetFfiString(row.NamePtr, row.NameLen);
+        string name = _renamedNames.TryGetValue(row.MftIndex, out var renamed) ? renamed : NativeMethods.GetFfiString(row.NamePtr, row.NameLen);
 
         // Search results are a flat list (no hierarchy to show indentation for),
         // and the type filter's "All" still matches every file, so checking the
@@ -604,13 +603,13 @@ public partial class MainForm : Form
             // Seed the shell icon cache with this file's real system path the
             // first time its extension is seen — otherwise the extension alone
             // gives it no idea where e.g. a python.exe actually lives.
-            string ext = System.IO.Path.GetExtension(name1);
+            string ext = System.IO.Path.GetExtension(name);
             if (!string.IsNullOrEmpty(ext) && _hintedExtensions.Add(ext.ToLowerInvariant()))
             {
                 string realPath = StripNtPrefix(NativeMethods.GetFfiString(row.FullPathPtr, row.FullPathLen));
                 ShellIcons.HintRealPath(ext, realPath);
             }
-            icon = ShellIcons.GetFileIcon(name1);
+            icon = ShellIcons.GetFileIcon(name);
         }
 
         if (icon != null)
@@ -625,7 +624,7 @@ public partial class MainForm : Form
             isTopLevel ? FontStyle.Bold : FontStyle.Regular);
         var textRect = new RectangleF(x, bounds.Y, bounds.Right - x - 4, bounds.Height);
         sf.Alignment = StringAlignment.Near;
-        g.DrawString(name1, nameFont, textBrush, textRect, sf);
+        g.DrawString(name, nameFont, textBrush, textRect, sf);
     }
 
     private void DrawTreeGlyph(Graphics g, Rectangle bounds, bool expanded)

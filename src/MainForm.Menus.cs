@@ -390,7 +390,7 @@ public partial class MainForm : Form
     private static string? ResolveSpecialFolder(string name, char driveLetter)
     {
         var key = name.Trim().ToLowerInvariant();
-        string? path = key switch
+        return key switch
         {
             "desktop" or "my desktop" => Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
             "documents" or "my documents" or "docs" => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
@@ -411,7 +411,6 @@ public partial class MainForm : Form
             "profile" or "user" or "home" or "userprofile" => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
             _ => null,
         };
-        return path;
     }
 
     // ==================== MENU ACTIONS ====================
@@ -722,7 +721,7 @@ public partial class MainForm : Form
         UpdateStats();
 
         // A drive snapshot holds a tree, not flat paths: fill them in shortly after the load.
-        var restoredPaths = false;
+        var liveUpdates = false;
         if (!isDirScan)
         {
             _autoPathsTimer = new System.Windows.Forms.Timer { Interval = 10000 };
@@ -740,7 +739,7 @@ public partial class MainForm : Form
             {
                 DoRefresh(true);
                 _refreshTimer.Start();
-                restoredPaths = true;
+                liveUpdates = true;
             }
         }
 
@@ -753,7 +752,7 @@ public partial class MainForm : Form
         _statusLabel.Text = $"Loaded instantly from the background index (updated {age}): " +
             $"{NativeMethods.FormatNumber(files)} files, {NativeMethods.FormatNumber(folders)} folders, " +
             $"{NativeMethods.FormatSize(bytes)}" +
-            (restoredPaths ? " — live updates on" : "");
+            (liveUpdates ? " — live updates on" : "");
 
         UpdateEmptyState();
     }

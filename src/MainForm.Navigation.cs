@@ -406,8 +406,7 @@ namespace DiskClaimerExplorer
         {
             int viewIndex = ToDisplayIndex(scannerIndex);
             if (viewIndex < 0) return;
-            int visibleCount = GetVisibleRowCount();
-            _listView.VirtualListSize = visibleCount;
+            _listView.VirtualListSize = GetVisibleRowCount();
             _listView.SelectedIndices.Clear();
             _listView.Items[viewIndex].Selected = true;
             _listView.Items[viewIndex].Focused = true;
@@ -536,14 +535,14 @@ namespace DiskClaimerExplorer
             var wildcardRegex = hasWildcard && !isFolderPrefix
                 ? (pathFilter ? WildcardToPathRegex(_wildcardFilter!) : WildcardToRegex(_wildcardFilter!))
                 : null;
-            uint sTotalRows = NativeMethods.scanner_get_row_count(_scanHandle);
+            uint totalRows = NativeMethods.scanner_get_row_count(_scanHandle);
             int pathMatches = 0;    // rows whose path matched the filter (pre-type-filter)
             string samplePath = ""; // first visited path — shown when nothing matched
             var filtered = new List<uint>();
             var batch = new FfiRow[4096];
 
             // Walk the rows in batches
-            for (uint scanIdx = 0; scanIdx < sTotalRows; scanIdx += 4096)
+            for (uint scanIdx = 0; scanIdx < totalRows; scanIdx += 4096)
             {
                 uint batchCount = NativeMethods.scanner_get_rows(_scanHandle, scanIdx, 4096, batch);
                 for (uint i = 0; i < batchCount; i++)
@@ -553,15 +552,15 @@ namespace DiskClaimerExplorer
 
                     if (_deletedPaths.Count > 0)
                     {
-                        var nRp = StripNtPrefix(NativeMethods.GetFfiString(r.FullPathPtr, r.FullPathLen)).TrimEnd('\\');
-                        if (!string.IsNullOrEmpty(nRp))
+                        var rowPath = StripNtPrefix(NativeMethods.GetFfiString(r.FullPathPtr, r.FullPathLen)).TrimEnd('\\');
+                        if (!string.IsNullOrEmpty(rowPath))
                         {
                             bool del = false;
-                            foreach (var dp in _deletedPaths)
+                            foreach (var deletedPath in _deletedPaths)
                             {
-                                if (string.IsNullOrEmpty(dp)) continue;
-                                if (string.Equals(nRp, dp, StringComparison.OrdinalIgnoreCase) ||
-                                    nRp.StartsWith(dp + Sep, StringComparison.OrdinalIgnoreCase))
+                                if (string.IsNullOrEmpty(deletedPath)) continue;
+                                if (string.Equals(rowPath, deletedPath, StringComparison.OrdinalIgnoreCase) ||
+                                    rowPath.StartsWith(deletedPath + Sep, StringComparison.OrdinalIgnoreCase))
                                 { del = true; break; }
                             }
                             if (del) continue;
@@ -577,8 +576,8 @@ namespace DiskClaimerExplorer
                         // name so the filter reflects it before Apply.
                         if (_renamedNames.TryGetValue(r.MftIndex, out var prevName))
                         {
-                            var pv = Path.GetDirectoryName(full);
-                            if (pv != null) full = Path.Combine(pv, prevName);
+                            var parentDir = Path.GetDirectoryName(full);
+                            if (parentDir != null) full = Path.Combine(parentDir, prevName);
                         }
                         if (string.IsNullOrEmpty(samplePath) && !string.IsNullOrEmpty(full)) samplePath = full;
                         if (string.IsNullOrEmpty(full)) continue;
@@ -597,8 +596,8 @@ namespace DiskClaimerExplorer
                             var full = StripNtPrefix(NativeMethods.GetFfiString(r.FullPathPtr, r.FullPathLen)).TrimEnd('\\');
                             if (_renamedNames.TryGetValue(r.MftIndex, out var prevName))
                             {
-                                var pv = Path.GetDirectoryName(full);
-                                if (pv != null) full = Path.Combine(pv, prevName);
+                                var parentDir = Path.GetDirectoryName(full);
+                                if (parentDir != null) full = Path.Combine(parentDir, prevName);
                             }
                             if (string.IsNullOrEmpty(samplePath) && !string.IsNullOrEmpty(full)) samplePath = full;
                             if (string.IsNullOrEmpty(full) || !wildcardRegex.IsMatch(full)) continue;
@@ -692,7 +691,7 @@ namespace DiskClaimerExplorer
                 string sampleHint = string.IsNullOrEmpty(samplePath)
                     ? (_scanComplete ? "no path data yet — click Load File Paths" : "paths will load when the scan completes")
                     : "e.g. '" + samplePath + "'";
-                string diag = $"Path filter '{_wildcardFilter}': scanned {sTotalRows}, matched {pathMatches} — {sampleHint}";
+                string diag = $"Path filter '{_wildcardFilter}': scanned {totalRows}, matched {pathMatches} — {sampleHint}";
                 AppLog(diag);
                 _statusLabel.Text = diag;
             }

@@ -72,12 +72,11 @@ namespace DiskClaimerExplorer
             SetBreadcrumb(path.EndsWith("\\") ? path : path + "\\");
 
             // Select location in combo box
-            string items = path;
             _suppressLocationChange = true;
             bool found = false;
             for (int i = 0; i < _driveCombo.Items.Count; i++)
             {
-                if (string.Equals(_driveCombo.Items[i]?.ToString(), items, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(_driveCombo.Items[i]?.ToString(), path, StringComparison.OrdinalIgnoreCase))
                 {
                     _driveCombo.SelectedIndex = i;
                     found = true;
@@ -86,7 +85,7 @@ namespace DiskClaimerExplorer
             }
             if (!found)
             {
-                _driveCombo.Items.Add(items);
+                _driveCombo.Items.Add(path);
                 _driveCombo.SelectedIndex = _driveCombo.Items.Count - 1;
             }
             _suppressLocationChange = false;
@@ -174,18 +173,18 @@ namespace DiskClaimerExplorer
                 return;
             }
             CancelServiceWait(false);
-            bool typed = sender == _scanButton;       // the "Scan Path" button, not a location pick
-            ShowSwitchOverlay(SwitchTitle(selected, typed), "Preparing…");
+            bool rescan = sender == _scanButton;       // the Re-scan button, not a location pick
+            ShowSwitchOverlay(SwitchTitle(selected, rescan), "Preparing…");
 
             // Instant results from the background service, wherever it already has this location on
             // disk — works from a normal (non-elevated) account too, with no UAC prompt. Needs no
             // live scan, so Elevate still stays available. A scan-button click re-scans instead.
-            if (!typed && TryLoadServiceSnapshot(selected)) return;
+            if (!rescan && TryLoadServiceSnapshot(selected)) return;
             if (!IsDriveItem(selected))
             {
                 // A tracked folder under a drive switches scope in place — no rescan — exactly
                 // like a drive that is already indexed.
-                if (!typed && TryEnterScope(selected)) return;
+                if (!rescan && TryEnterScope(selected)) return;
                 StartDirectoryScan(selected);
                 return;
             }
@@ -228,8 +227,7 @@ namespace DiskClaimerExplorer
                 NativeMethods.scanner_free(_scanHandle);
                 _scanHandle = IntPtr.Zero;
             }
-            char driveLetter2 = char.ToUpperInvariant(selected[0]);
-            _scanRootPath = $"{driveLetter2}:\\";
+            _scanRootPath = $"{driveLetter}:\\";
             ClearScope();
             UpdateSwitchOverlay("Opening the volume…");
             _scanComplete = false;
@@ -256,7 +254,7 @@ namespace DiskClaimerExplorer
             _progressBar.Value = 0;
             _progressLabel.Text = "Starting scan...";
             _stopScanButton.Enabled = true;
-            _statusLabel.Text = $"Scanning {driveLetter2}:\\ ...";
+            _statusLabel.Text = $"Scanning {driveLetter}:\\ ...";
             _itemCountLabel.Text = "";
             _scanButton.Enabled = false;
             UpdateDiskInfo();
@@ -264,18 +262,18 @@ namespace DiskClaimerExplorer
             _statsLabel.Text = "";
 
             // Set breadcrumb to drive root
-            SetBreadcrumb($"{driveLetter2}:\\");
+            SetBreadcrumb($"{driveLetter}:\\");
 
             try
             {
-                _scanHandle = NativeMethods.scanner_start(driveLetter2);
+                _scanHandle = NativeMethods.scanner_start(driveLetter);
                 SyncDllFilter();
                 if (_scanHandle == IntPtr.Zero)
                 {
                     _scanButton.Enabled = true;
                     ShowScanProgress(false);
-                    _statusLabel.Text = $"Could not start scan for '{driveLetter2}:'.";
-                    MessageBox.Show($"Could not start a scan for drive '{driveLetter2}:'.\n\n" +
+                    _statusLabel.Text = $"Could not start scan for '{driveLetter}:'.";
+                    MessageBox.Show($"Could not start a scan for drive '{driveLetter}:'.\n\n" +
                         "The drive letter was not accepted.",
                         "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
@@ -372,7 +370,7 @@ namespace DiskClaimerExplorer
 
             // Recent activity anywhere postpones the poll — the drive will be polled again
             // once the user has been still for a couple of seconds.
-            if ((DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond) - _lastInteractionTicks < 2000) return;
+            if ((DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond) - _lastInteractionMs < 2000) return;
             // Tearing the sorted snapshot from under an open menu or the inline editor
             // leaves the editor pointed at a file that is gone.
             if (_contextMenu.Visible || _renameBox is not null) return;

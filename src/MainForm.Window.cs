@@ -323,8 +323,8 @@ namespace DiskClaimerExplorer
                 if (!target.Equals(root, StringComparison.OrdinalIgnoreCase) &&
                     !target.StartsWith(root + Sep, StringComparison.OrdinalIgnoreCase))
                     return -1;
-                int bs = root.LastIndexOf(Sep);
-                string nameOnly = bs >= 0 ? root.Substring(bs + 1) : root;
+                int lastSep = root.LastIndexOf(Sep);
+                string nameOnly = lastSep >= 0 ? root.Substring(lastSep + 1) : root;
                 string rest = target.Length > root.Length ? target.Substring(root.Length + 1) : "";
                 target = rest.Length > 0 ? nameOnly + Sep + rest : nameOnly;
             }
@@ -786,7 +786,7 @@ namespace DiskClaimerExplorer
             const int gap = 6;
             int barLeft = left + _progressLabel.Width + gap;
             _progressBar.Location = new Point(barLeft, 4);
-            _progressBar.Width = Math.Max(40, right - barLeft - _stopScanButton.Width - 6);
+            _progressBar.Width = Math.Max(40, right - barLeft - _stopScanButton.Width - gap);
         }
 
         /// <summary>Replace the header strip (breadcrumbs / scan progress) with

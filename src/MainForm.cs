@@ -108,7 +108,7 @@ public partial class MainForm : Form
     // Navigation history (browser-style back/forward) + current scan scope.
     private readonly System.Collections.Generic.List<string> _backHistory = new();
     private readonly System.Collections.Generic.List<string> _forwardHistory = new();
-    private System.Collections.Generic.List<(string Label, string FullPath, int Left, int Width, bool IsDirectory)> _breadcrumbSegments = new();
+    private System.Collections.Generic.List<(string Label, string FullPath, int Left, int Right, bool IsDirectory)> _breadcrumbSegments = new();
     private int _breadcrumbHoverIndex = -1;  // which segment is hovered (-1 = none)
     private bool _hasShownLocation;
     private string? _currentLocation;
@@ -200,7 +200,7 @@ public partial class MainForm : Form
 
     private int _lastLocationIndex;
 
-    private long _lastInteractionTicks;
+    private long _lastInteractionMs;
 
     private ServiceWait? _serviceWait = null;
     private System.Windows.Forms.Timer? _serviceWaitTimer = null;

@@ -67,8 +67,8 @@ internal static class Program {
                         return 0;
                     } catch (Exception ex) {
                         Console.WriteLine("FAIL: " + ex);
-                        var lp = LogUnexpected(ex);
-                        MessageBox.Show("FAIL: " + ex.GetType().Name + ": " + ex.Message + "\n\n" + (lp.Length > 0 ? "The full details were saved to:\n" + lp : ""), "Claim Disk", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        var logPath = LogUnexpected(ex);
+                        MessageBox.Show("FAIL: " + ex.GetType().Name + ": " + ex.Message + "\n\n" + (logPath.Length > 0 ? "The full details were saved to:\n" + logPath : ""), "Claim Disk", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return 1;
                     }
             }
@@ -87,10 +87,10 @@ internal static class Program {
             Application.Run(main);
             StartupLog("message loop ended");
         } catch (Exception ex) {
-            var lp = LogUnexpected(ex);
+            var logPath = LogUnexpected(ex);
             StartupLog("FAILED to start: " + ex.GetType().Name + ": " + ex.Message);
             try {
-                MessageBox.Show($"{AppInfo.Name} could not start.\n\n{ex.GetType().Name}: {ex.Message}\n\n" + (lp.Length > 0 ? "The full details were saved to:\n" + lp : ""),
+                MessageBox.Show($"{AppInfo.Name} could not start.\n\n{ex.GetType().Name}: {ex.Message}\n\n" + (logPath.Length > 0 ? "The full details were saved to:\n" + logPath : ""),
                     AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
             } catch {
                 // No window available — the log above already says why.
