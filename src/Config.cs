@@ -8,7 +8,7 @@ namespace DiskClaimerExplorer {
 public class MonitoredLocation {
     public string Path { get; set; } = "";
     public bool Enabled { get; set; } = true;
-    /// <summary>枚舉輪詢間隔(分鐘)。</summary>
+    /// <summary>Interval between rescans (enumerations), in minutes.</summary>
     public int IntervalMinutes { get; set; }
     /// <summary>Credential this entry scans under.</summary>
     public string Username { get; set; } = "";

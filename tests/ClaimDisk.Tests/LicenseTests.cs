@@ -27,7 +27,7 @@ public class LicenseTests
 {
     private static string AppData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ClaimDisk");
 
-    // L1: activation against the server is refused; nothing is stored.
+    // Activation against the server is refused; nothing is stored.
     [Fact]
     public async Task ActivationIsRefusedAndNothingStored()
     {
@@ -40,7 +40,7 @@ public class LicenseTests
         Assert.False(File.Exists(Path.Combine(AppData, "license.json")));
     }
 
-    // L2: a stored key is revalidated and deactivated against the same server, which refuses both.
+    // A stored key is revalidated and deactivated against the same server, which refuses both.
     [Fact]
     public async Task RevalidationAndDeactivationReachTheServer()
     {
@@ -67,7 +67,7 @@ public class TrialTests
         TrialManager.Load();
     }
 
-    // G21: business use shows the days left in the window's title.
+    // Business use shows the days left in the window's title.
     [Fact]
     public void BusinessTrialShowsDaysLeftInTitle()
     {

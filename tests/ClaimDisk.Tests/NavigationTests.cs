@@ -1,6 +1,6 @@
 namespace ClaimDisk.Tests;
 
-// Jobs G6, G8 and G9 on the host's paths: the window's breadcrumb, history and path filter meet
+// On the host's paths, the window's breadcrumb, history and path filter meet
 // the paths the engine hands out, and moving within the loaded tree rescans nothing.
 public sealed class NavigationTests : ScannedWindow
 {

@@ -4,7 +4,7 @@ using DiskClaimerExplorer;
 
 namespace ClaimDisk.Tests;
 
-// G17: File ▸ Service Settings, driven through the dialog's own controls.
+// File ▸ Service Settings, driven through the dialog's own controls.
 public class ServiceSettingsTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "cd-settings-" + Guid.NewGuid().ToString("N"));

@@ -73,7 +73,7 @@ public sealed class ServiceTests : IDisposable
         }
     }
 
-    // S1: each enabled location is scanned, its snapshot saved, its results published; a disabled one is not.
+    // Each enabled location is scanned, its snapshot saved, its results published; a disabled one is not.
     [Fact]
     public void IndexesEachEnabledLocation()
     {
@@ -87,7 +87,7 @@ public sealed class ServiceTests : IDisposable
         Assert.False(File.Exists(SnapshotPathFor(off)));
     }
 
-    // S2: a request is scanned, published and removed, and its location becomes tracked; one that
+    // A request is scanned, published and removed, and its location becomes tracked; one that
     // cannot be served is removed with an Error state.
     [Fact]
     public void ServesScanRequests()
@@ -105,7 +105,7 @@ public sealed class ServiceTests : IDisposable
         Assert.False(IsLocationTracked(missing));
     }
 
-    // S3 (and the start): a snapshot on disk is loaded, not rescanned, until its interval has passed.
+    // At the start, a snapshot on disk is loaded, not rescanned, until its interval has passed.
     [Fact]
     public void RescansOnlyWhenTheIntervalHasPassed()
     {
@@ -125,7 +125,7 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal(1UL, Status(fresh)!.Entries);
     }
 
-    // S4: a configuration saved while the indexer runs is followed: an added location is indexed, a disabled one dropped.
+    // A configuration saved while the indexer runs is followed: an added location is indexed, a disabled one dropped.
     [Fact]
     public void FollowsASavedConfiguration()
     {
@@ -139,7 +139,7 @@ public sealed class ServiceTests : IDisposable
         });
     }
 
-    // C3: --selftest-dpapi round-trips a secret; a blob that is no protected secret reads as null.
+    // --selftest-dpapi round-trips a secret; a blob that is no protected secret reads as null.
     [Fact]
     public void SelftestDpapiPasses()
     {
@@ -152,7 +152,7 @@ public sealed class ServiceTests : IDisposable
         Assert.Null(UnprotectSecret(Convert.ToBase64String(new byte[40])));
     }
 
-    // C5/C6: --install-service creates and starts the service, which indexes; stop, start and uninstall
+    // --install-service creates and starts the service, which indexes; stop, start and uninstall
     // do what they say (sc.exe, advapi32 and mono-service stand in for the SCM).
     [Fact]
     public void InstallsStopsStartsAndUninstallsTheService()

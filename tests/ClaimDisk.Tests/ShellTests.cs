@@ -98,7 +98,7 @@ public abstract class ScannedWindow : IDisposable
     }
 }
 
-// Jobs G10/G11 through MainForm with the shell32 stand-in: rows are picked as the user picks them,
+// The row menu and keys through MainForm with the shell32 stand-in: rows are picked as the user picks them,
 // and the window's own handlers run.
 public sealed class ShellTests : ScannedWindow
 {
@@ -182,7 +182,7 @@ public sealed class ShellTests : ScannedWindow
         Assert.Equal($"Properties failed for: {path} (error 2)", Status);
     }
 
-    // G12 under Mono: a drag (or box selection) out of the list reports points left of it.
+    // Under Mono, a drag (or box selection) out of the list reports points left of it.
     [Fact]
     public void DraggingOutOfTheListToItsLeftRaisesNoError()
     {
@@ -190,7 +190,7 @@ public sealed class ShellTests : ScannedWindow
         Call("OnListViewClick", _list, new MouseEventArgs(MouseButtons.Left, 1, -30, 40, 0));
     }
 
-    // G14 under Mono: a divider double-click reaches only the list's own header control.
+    // Under Mono, a divider double-click reaches only the list's own header control.
     [Fact]
     public void DoubleClickingAColumnDividerFitsThatColumn()
     {

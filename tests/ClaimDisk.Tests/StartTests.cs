@@ -2,7 +2,7 @@ namespace ClaimDisk.Tests;
 
 public class StartTests
 {
-    // G1 / C1: the window builds as Program builds it for --smoke-test.
+    // The window builds as Program builds it for --smoke-test.
     [Fact]
     public void MainFormIsBuilt()
     {

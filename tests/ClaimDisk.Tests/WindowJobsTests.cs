@@ -2,8 +2,9 @@ using DiskClaimerExplorer;
 
 namespace ClaimDisk.Tests;
 
-// Jobs G3, G5, G7, G13, G15 and G19 through the window's own handlers, on the scanned temp folder
-// (root: big.bin 20 KB, sub 8 KB on disk, small.txt 4 KB).
+// Re-scan and Stop, sort, type filter, Reset View, status bar and live refresh through the
+// window's own handlers, on the scanned temp folder (root: big.bin 20 KB, sub 8 KB on disk,
+// small.txt 4 KB).
 public sealed class WindowJobsTests : ScannedWindow
 {
     private void Sort(int column) => Call("OnColumnClick", _list, new ColumnClickEventArgs(column));
