@@ -738,8 +738,8 @@ public partial class MainForm : Form
                 continue;
 
             string text = "";
-            // The percent column is measured with a fixed sample string rather than row values, so every row
-            // gives the same width.
+            // The percent column is measured with a fixed sample string rather than row values, so
+            // every row gives the same width.
             if (col == ColSize) text = NativeMethods.FormatSize(row.Size);
             else if (col == ColPercent) text = "100.00%";
             else if (col == ColDate) text = row.ModifiedTime > 0 && row.ModifiedTime <= 2650467743999999999
