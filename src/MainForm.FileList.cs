@@ -359,9 +359,10 @@ public partial class MainForm : Form
         // Collect paths and sizes to delete
         var itemsToDelete = new List<(string path, bool isDir, ulong size)>();
 
-        // Targets come from one source, in this priority: a breadcrumb context target, then the
-        // list selection, then the right-clicked item. Breadcrumb targets carry size 0, so they
-        // add nothing to the confirmation total or to _cleanedBytes.
+        // Targets come from one source, in this priority: a breadcrumb context target (the
+        // breadcrumb menu's Delete items; the Del key clears it), then the list selection, then
+        // the right-clicked item. Breadcrumb targets carry size 0, so they add nothing to the
+        // confirmation total or to _cleanedBytes.
         if (_contextTargetsBreadcrumb && !string.IsNullOrEmpty(_contextPath))
         {
             itemsToDelete.Add((_contextPath, _contextIsDirectory, 0));

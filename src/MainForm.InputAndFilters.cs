@@ -268,6 +268,8 @@ public partial class MainForm : Form
         }
         else if (e.KeyCode == Keys.Delete && _listView.SelectedIndices.Count > 0)
         {
+            // The key acts on the selected rows, not on a breadcrumb menu's earlier target.
+            _contextTargetsBreadcrumb = false;
             DoDelete(e.Shift);
             e.Handled = true;
             e.SuppressKeyPress = true;

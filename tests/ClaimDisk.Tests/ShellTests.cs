@@ -128,6 +128,20 @@ public sealed class ShellTests : ScannedWindow
     }
 
     [Fact]
+    public void DelAfterABreadcrumbMenuRemovesTheSelectedRowNotTheBreadcrumbFolder()
+    {
+        string folder = Path.Combine(_dir, "root", "sub");
+        Set("_contextPath", folder);  // as a right-click on the breadcrumb segment sets them
+        Set("_contextIsDirectory", true);
+        Set("_contextFromBreadcrumb", true);
+        Call("OnContextMenuOpening", null, new System.ComponentModel.CancelEventArgs());  // then dismissed
+        Select("big.bin");
+        Call("OnListViewKeyDown", _list, new KeyEventArgs(Keys.Delete));
+        Assert.True(File.Exists(Path.Combine(_trash, "big.bin")));
+        Assert.True(Directory.Exists(folder));
+    }
+
+    [Fact]
     public void DeletePermanentlyAsksFirstAndRemovesOnlyOnYes()
     {
         string path = Path.Combine(_dir, "root", "sub");
